@@ -1,0 +1,14 @@
+using Microsoft.Xna.Framework;
+
+namespace Melreren.Combat;
+
+/// <summary>Which side a projectile hurts.</summary>
+[System.Flags]
+public enum ProjectileTargets
+{
+    /// <summary>
+    /// Flags: Player | Enemy (3) names both sides, and 0 names neither.
+    /// </summary>
+    Player = 1,
+    Enemy = 2,
+}
