@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Melreren.Core;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Melreren.Content;
 using Microsoft.Xna.Framework.Graphics;
 
 namespace Melreren.Liquids;

@@ -1,4 +1,3 @@
-using Melreren.Content;
 using Melreren.Structures;
 using Melreren.Creator.Domain;
 

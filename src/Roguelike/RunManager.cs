@@ -4,8 +4,6 @@ using Melreren.World.Gen;
 
 namespace Melreren.Roguelike;
 
-public enum RunStatus { Active, Dead, Complete, Abandoned }
-
 public class RunManager
 {
     readonly List<RoomNode> _nodes = new();

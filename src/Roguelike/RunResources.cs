@@ -1,26 +1,12 @@
 namespace Melreren.Roguelike;
 
-public enum MaterialFragmentKind
-{
-    Spirit,
-    Echo,
-    Memory,
-    Pain,
-    Mist,
-    Sorrow,
-    Lost,
-    Chain,
-    Soul
-}
-
 public sealed class RunResources
 {
     public int DeathMarks { get; private set; }
     public int ReaperSigils { get; private set; }
     public int MemoryFragments { get; private set; }
     /// <summary>
-    /// Throws for kinds whose value is 6 or higher, since only six counters are stored although the
-    /// enum has nine kinds.
+    /// One counter for each of the six fragment kinds.
     /// </summary>
     public int MaterialCount(MaterialFragmentKind kind) => _materials[(int)kind];
 

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Input;
 using Melreren.Input;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Melreren.Content;
 
 namespace Melreren.Settings;
 

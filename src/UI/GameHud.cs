@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using Melreren.Content;
 using Melreren.Core;
 using Melreren.Player;
 using Melreren.Roguelike;

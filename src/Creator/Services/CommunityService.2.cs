@@ -257,7 +257,7 @@ public sealed class CommunityService
         Add("tag", q.Tag.Trim().ToLowerInvariant());
         // Newest is sent by omitting sort, so it relies on being the server's default order. Other
         // values go as the lowercased enum name, for example "popular" for a Popular member.
-        Add("sort", q.Sort == BrowseSort.Newest ? string.Empty : q.Sort.ToString().ToLowerInvariant());
+        Add("sort", q.Sort == CommunitySort.Newest ? string.Empty : q.Sort.ToString().ToLowerInvariant());
         sb.Append(first ? string.Empty : "&").Append("limit=").Append(Math.Clamp(q.Limit, 1, 100))
           .Append("&offset=").Append(Math.Max(0, q.Offset));
         return sb.ToString();

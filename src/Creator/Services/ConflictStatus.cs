@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using Microsoft.Xna.Framework.Graphics;
 using Melreren.Creator.Domain;
-using Melreren.Content;
 
 namespace Melreren.Creator.Services;
 

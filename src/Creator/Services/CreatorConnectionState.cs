@@ -4,7 +4,6 @@ using System.Text.Json.Serialization;
 using Microsoft.Xna.Framework.Graphics;
 using Melreren.Creator.Api;
 using Melreren.Creator.Domain;
-using Melreren.Content;
 
 namespace Melreren.Creator.Services;
 

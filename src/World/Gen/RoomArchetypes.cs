@@ -2,11 +2,6 @@ namespace Melreren.World.Gen;
 
 using Melreren.Roguelike;
 
-/// <summary>
-/// The room composition archetypes (BSP_STRUCTURES.md §2.8).
-/// </summary>
-public enum RoomArchetype { Traversal, Vertical, Arena, Bridge, Cavern, Tower, Islands, Gauntlet, Secret }
-
 public static class RoomArchetypes
 {
     /// <summary>Per-archetype width/height draws as fractions of the range (§6 question 3: drawn from
