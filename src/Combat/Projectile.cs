@@ -133,7 +133,7 @@ namespace Melreren.Combat
                     player.TakeHit(hit);
 #if DEBUG
                     if (CollisionDebug.Logging)
-                        DebugOverlay.MaybeLog($"[PROJHIT] target=player guard={hitKind == 2} feel={DamageFeel.PlayerImpactPause(player.HurtSeverity, hitKind == 2)}s shake={DamageFeel.PlayerShakeIntensity(player.HurtSeverity, hitKind == 2)} sev={player.HurtSeverity}");
+                        CollisionDebug.Log($"[PROJHIT] target=player guard={hitKind == 2}");
 #endif
                     Active = false;
                 }

@@ -93,11 +93,9 @@ namespace Melreren.Combat
         public float SpeedMultiplier()
         {
             float mult = 1f;
-            // Bound and Chilled together give 0.45 * 0.72 = 0.324; adding Burning gives about
-            // 0.447.
-            if (_active.ContainsKey(StatusEffect.Bound))   mult *= 0.45f;
-            if (_active.ContainsKey(StatusEffect.Chilled)) mult *= 0.72f;
-            if (_active.ContainsKey(StatusEffect.Burning)) mult *= 1.38f;
+            // Frozen gives 0.72; adding Burn gives about 0.994.
+            if (_active.ContainsKey(StatusEffect.Frozen)) mult *= 0.72f;
+            if (_active.ContainsKey(StatusEffect.Burn)) mult *= 1.38f;
             return mult;
         }
 

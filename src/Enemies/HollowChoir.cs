@@ -151,9 +151,9 @@ namespace Melreren.Enemies
         {
             Vector2 pos = _position;
             _world.Particles.SpawnBurst(pos, 80, CoreCol, 120f, 560f, 3f, 7f, 0.5f, 1.3f,
-                                        ParticleBlend.Additive);
+                                        2);
             _world.Particles.SpawnBurst(pos, 40, new Color(120, 90, 160), 80f, 380f, 3f, 6f, 0.5f, 1.2f,
-                                        ParticleBlend.Additive);
+                                        2);
             _world.Audio?.PlaySfxAt("structure_collapse", pos, 1.1f);
             // slow-mo last, after the collapse SFX/burst.
             _world.Camera.AddTrauma(0.9f);
@@ -408,7 +408,7 @@ namespace Melreren.Enemies
             world.Audio?.MarkCombat();
             world.Camera.AddTrauma(0.6f);
             world.Particles.SpawnBurst(_bellowTarget, 34, new Color(150, 120, 90),
-                                       90f, 360f, 3f, 7f, 0.4f, 1.0f, ParticleBlend.Additive);
+                                       90f, 360f, 3f, 7f, 0.4f, 1.0f, 2);
 
             // Structures under the slam take damage too.
             Rectangle area = new Rectangle((int)(_bellowTarget.X - radius), (int)(_bellowTarget.Y - radius),
@@ -444,7 +444,7 @@ namespace Melreren.Enemies
             world.Audio?.PlaySfxAt("structure_collapse", _position, 1.1f);
             world.Camera.AddTrauma(0.6f);
             world.Camera.TriggerSlowMo();
-            world.Particles.SpawnBurst(_position, 40, CoreCol, 120f, 480f, 3f, 7f, 0.4f, 1.0f, ParticleBlend.Additive);
+            world.Particles.SpawnBurst(_position, 40, CoreCol, 120f, 480f, 3f, 7f, 0.4f, 1.0f, 2);
         }
 
         public void Draw(SpriteBatch sb, Texture2D tex)

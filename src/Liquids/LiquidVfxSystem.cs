@@ -97,7 +97,7 @@ public sealed class LiquidVfxSystem
                     Size = 3f + (float)_rng.NextDouble() * 2f,
                     Life = 0.5f,
                     MaxLife = 0.5f,
-                    Kind = ParticleKind.FluidDrip,
+                    Kind = 1,
                     Active = true
                 });
                 n++;
@@ -139,7 +139,7 @@ public sealed class LiquidVfxSystem
                     // The burst sits 2 pixels above the bottom edge of the cell. For example, cell
                     // (3,5) gives (42, 70).
                     var pos = new Vector2(cx * 12f + 6f, (cy + 1f) * 12f - 2f);
-                    _particles.SpawnBurst(pos, 4, def.Visual.Splash, 40f, 120f, 2f, 4f, 0.2f, 0.45f, ParticleKind.FluidDrip);
+                    _particles.SpawnBurst(pos, 4, def.Visual.Splash, 40f, 120f, 2f, 4f, 0.2f, 0.45f, 1);
                     events++;
                 }
             }
@@ -181,7 +181,7 @@ public sealed class LiquidVfxSystem
                 Size = 2f + (float)_rng.NextDouble() * 1.5f,
                 Life = 0.4f + (float)_rng.NextDouble() * 0.5f,
                 MaxLife = 0.9f,
-                Kind = ParticleKind.Foam,
+                Kind = 0,
                 Active = true
             });
             budget--;
@@ -205,7 +205,7 @@ public sealed class LiquidVfxSystem
                 Size = 6f + (float)_rng.NextDouble() * 4f,
                 Life = 0.8f + (float)_rng.NextDouble() * 0.6f,
                 MaxLife = 1.4f,
-                Kind = ParticleKind.Foam,
+                Kind = 0,
                 Active = true
             });
             budget--;

@@ -12,7 +12,7 @@ public class ParticleManager {
     /// still active.
     /// </summary>
     public void Spawn(Particle p) => _particles[_particleCursor++ % MaxParticles] = p;
-    public void SpawnBurst(Vector2 pos, int count, Color color, float speedMin, float speedMax, float sizeMin, float sizeMax, float lifeMin, float lifeMax, byte kind) {
+    public void SpawnBurst(Vector2 pos, int count, Color color, float speedMin, float speedMax, float sizeMin, float sizeMax, float lifeMin, float lifeMax, byte kind = 0) {
         // Intensity scales burst size; at 0.5 a 10-count burst spawns 5, and negatives clamp to 0.
         int actual = Math.Max(0, (int)(count * Intensity));
         for (int i = 0; i < actual; i++) { float a = (float)(_rng.NextDouble() * Math.PI * 2), s = speedMin + (float)_rng.NextDouble() * (speedMax - speedMin), l = lifeMin + (float)_rng.NextDouble() * (lifeMax - lifeMin);

@@ -51,9 +51,9 @@ public class RunManager
             {
                 bool isLast = i == rooms - 1;
                 RoomType type;
-                // Only the fourth region ends in FinalBoss; earlier regions get Boss with
+                // Only the fourth region ends in Boss; earlier regions get Miniboss with
                 // BossIndex equal to the region index, and the final boss picks index 0 to 2.
-                if (isLast)      type = b == biomes.Length - 1 ? RoomType.FinalBoss : RoomType.Boss;
+                if (isLast)      type = b == biomes.Length - 1 ? RoomType.Boss : RoomType.Miniboss;
                 else if (i % 3 == 2) type = RoomType.Sanctum;
                 else             type = PickType(rng);
 
@@ -91,7 +91,7 @@ public class RunManager
     }
 
     /// <summary>
-    /// Builds a chain of Combat rooms ending in FinalBoss, with a fresh random seed; a stageCount
+    /// Builds a chain of Combat rooms ending in Boss, with a fresh random seed; a stageCount
     /// of zero leaves the map empty.
     /// </summary>
     public void NewLinearRun(int stageCount)
@@ -103,7 +103,7 @@ public class RunManager
         _nodes.Clear();
         for (int i = 0; i < stageCount; i++)
         {
-            var type = i == stageCount - 1 ? RoomType.FinalBoss : RoomType.Combat;
+            var type = i == stageCount - 1 ? RoomType.Boss : RoomType.Combat;
             var node = AddNode(i, type, BiomeId.AshFields);
             node.Depth = i;
             if (i + 1 < stageCount) node.Exits.Add(i + 1);

@@ -240,9 +240,9 @@ namespace Melreren.Screens
         {
             Ctx.Audio.PlaySfx("ui_navigate");
             // Cycles null, Run, Room, Enemy, Encounter and back to null, assuming those enum
-            // members hold 0 to 3; a filter of Encounter (3) gives (3 + 1) % 5 = 4, which maps
-            // back to Encounter, so the cycle depends on that ordering.
-            int idx = (_typeFilter.HasValue ? (int)_typeFilter.Value + 1 : 0) % 5;
+            // members hold 0 to 3: each type's index is its value + 1, so the next is value + 2,
+            // and Encounter (3) gives (3 + 2) % 5 = 0, back to null.
+            int idx = (_typeFilter.HasValue ? (int)_typeFilter.Value + 2 : 1) % 5;
             _typeFilter = idx switch
             {
                 0 => (CreatorContentType?)null,
@@ -514,8 +514,8 @@ namespace Melreren.Screens
                     var resolved = CreatorRunRuntime.Resolve(run,
                         id => Ctx.CreatorDownload.LoadCachedEncounter(id),
                         id => Ctx.CreatorDownload.LoadCachedRoom(id));
-                    if (resolved.stages == null) { Toast(resolved.error ?? "Could not play that run."); return; }
-                    OnPlayRun?.Invoke(resolved.stages);
+                    if (resolved.Stages == null) { Toast(resolved.Error ?? "Could not play that run."); return; }
+                    OnPlayRun?.Invoke(resolved.Stages);
                     break;
                 }
                 case CreatorContentType.Room:
@@ -592,7 +592,7 @@ namespace Melreren.Screens
             // A second reason cannot be submitted while a report is in flight.
             if (item == null || _reportTask != null) return;
             Ctx.Audio.PlaySfx("ui_confirm");
-            _reportTask = CommunityService.TryFromWire(item.Type, out var ct) ? Ctx.CreatorCommunity.ReportAsync(ct, item.Id, reason) : Ctx.CreatorCommunity.ReportAsync(CreatorContentType.Run, item.Id, reason);
+            _reportTask = CommunityService.TryFromWire(item.Type, out var ct) ? Ctx.CreatorCommunity.ReportAsync(ct, item.Id, reason, null) : Ctx.CreatorCommunity.ReportAsync(CreatorContentType.Run, item.Id, reason, null);
         }
 
         // ---- Async polling --------------------------------------------------
@@ -777,9 +777,8 @@ namespace Melreren.Screens
             _shell.Status.StateColor = conn.State switch
             {
                 CreatorConnectionState.Online => UiTheme.Ok,
-                CreatorConnectionState.Unavailable => UiTheme.Danger,
-                CreatorConnectionState.RouteFailed => UiTheme.Danger,
-                CreatorConnectionState.Degraded => UiTheme.Danger,
+                CreatorConnectionState.ServerUnavailable => UiTheme.Danger,
+                CreatorConnectionState.Offline => UiTheme.Danger,
                 _ => UiTheme.TextDim,
             };
             // Page number is derived from the offset, e.g. offset 20 with PageLimit 10 shows "page
@@ -930,7 +929,7 @@ namespace Melreren.Screens
             float intensity = Ctx.Settings.Current.ParticleEffectsIntensity;
             // The backdrop is drawn on the canvas pass, before the sprite batch renders the UI
             // over it.
-            Ctx.Canvas.Begin(useTopology: true);
+            Ctx.Canvas.Begin(true);
             _backdrop.Draw(Ctx.Canvas.Sb, intensity);
             sb.Begin(SpriteSortMode.Deferred, null, null, null, null, null);
             UiTheme t = Ctx.Theme;
@@ -970,6 +969,34 @@ namespace Melreren.Screens
             _shell.DrawOverlay(sb);
             sb.End();
             Ctx.Canvas.End(vp.Width, vp.Height, ui);
+        }
+
+        /// <summary>The browse view: filter chips and search, then the loading, error or empty
+        /// state, or the visible cards and the page buttons.</summary>
+        private void DrawBrowse(SpriteBatch sb, UiTheme theme)
+        {
+            var (typeRect, sortRect, tagRect) = FilterChipRects();
+            DrawChip(sb, theme, typeRect, $"type: {TypeFilterLabel()}", _typeFilter.HasValue);
+            DrawChip(sb, theme, sortRect, $"sort: {_sortFilter.ToString().ToLowerInvariant()}", _sortFilter != CommunitySort.Newest);
+            DrawChip(sb, theme, tagRect, _tagFilter.Length == 0 ? "tag: none" : UiTheme.Ellipsize(theme.Body, $"tag: {_tagFilter}", 200), _tagFilter.Length > 0);
+            DrawSearchField(sb, theme);
+
+            if (_browseTask is { IsCompleted: false } && _items.Count == 0)
+                DrawCenteredState(sb, theme, "loading...", UiTheme.TextDim);
+            else if (_browseError.Length > 0)
+                DrawCenteredState(sb, theme, _browseError, UiTheme.Danger);
+            else if (_items.Count == 0)
+                DrawCenteredState(sb, theme, "nothing here yet", UiTheme.TextDim);
+            else
+            {
+                Rectangle grid = GridArea();
+                for (int i = 0; i < _items.Count; i++)
+                {
+                    Rectangle r = CardRect(i);
+                    if (r.Bottom > grid.Y && r.Y < grid.Bottom) DrawItemCard(sb, theme, i);
+                }
+            }
+            DrawPagination(sb, theme);
         }
 
         private void DrawCenteredState(SpriteBatch sb, UiTheme theme, string text, Color color)

@@ -98,10 +98,10 @@ public class CreatorHubScreen : Screen
 
         // Layout is fixed at 1920x1080 reference units. Only UiLayout scales it to the window, so
         // none of the rectangles change when the window is resized.
-        var layout = CreatorLayout.BuildFullWidth(1920, 1080, topBarHeight: 48, statusBarHeight: 44);
+        var layout = CreatorLayout.BuildFullWidth(1920, 1080, topHeight: 48, bottomHeight: 44);
         _shell = new Creator.UI.CreatorShell(ctx, layout);
         // Hub tab 0 is this screen. NavigateToTab handles tabs 1 to 5 and ignores the rest.
-        _shell.Setup(hubTabIndex: 0, onSelectHubTab: idx => NavigateToTab(idx));
+        _shell.Setup(activeTab: 0, onTabSelected: idx => NavigateToTab(idx));
         ComputeRegions(layout);
 
         for (var i = 0; i < Forges.Length; i++)
@@ -612,7 +612,7 @@ public class CreatorHubScreen : Screen
         var dotColor = conn.State switch
         {
             CreatorConnectionState.Online => UiTheme.Ok,
-            CreatorConnectionState.Degraded or CreatorConnectionState.Offline or CreatorConnectionState.Unreachable => UiTheme.Danger,
+            CreatorConnectionState.ServerUnavailable or CreatorConnectionState.Offline => UiTheme.Danger,
             _ => UiTheme.TextDim,
         };
         var dotRect = new Rectangle(x, _heroPanel.Bottom - 80, 8, 8);

@@ -30,7 +30,7 @@ public class CreditsScreen : Screen
         _menu.Bounds = new Rectangle(580, 760, 760, 64);
         // Back and the menu's back action share one path; with no ReturnTo set, the screen passes
         // itself.
-        _menu.Add("Back", () => OnBackNavigate?.Invoke(ReturnTo ?? this), highlighted: true);
+        _menu.Add("Back", () => OnBackNavigate?.Invoke(ReturnTo ?? this), enabled: true);
         _menu.OnBack = () => OnBackNavigate?.Invoke(ReturnTo ?? this);
     }
 

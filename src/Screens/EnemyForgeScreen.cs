@@ -870,7 +870,7 @@ public class EnemyForgeScreen : Screen
         int span = (int)(radius * 1.2f);
         var r = new Rectangle((int)(cx - span / 2), (int)(cy - span / 2), span, span);
         UiTextures.FillRect(sb, r, color);
-        UiTextures.OutlineRect(sb, r, 1, new Color(color.R, color.G, color.B, 100));
+        UiTextures.OutlineRect(sb, r, 1, new Color(color.R, color.G, color.B, (byte)100));
     }
 
     /// <summary>

@@ -75,11 +75,11 @@ public class RunForgeScreen : Screen
 
         // Browse mode and edit mode use separate shells with different layouts, both laid out for
         // a 1920×1080 reference space.
-        _shell = new CreatorShell(ctx, CreatorLayout.BuildFullWidth(1920, 1080, margin: 48, headerHeight: 44));
-        _shell.Setup(tabIndex: 4, tab => OnTabNavigate?.Invoke(tab));
+        _shell = new CreatorShell(ctx, CreatorLayout.BuildFullWidth(1920, 1080, topHeight: 48, bottomHeight: 44));
+        _shell.Setup(activeTab: 4, tab => OnTabNavigate?.Invoke(tab));
 
         _editShell = new CreatorShell(ctx, CreatorLayout.BuildEditor(1920, 1080, 0.16f, 0.19f, 40));
-        _editShell.Setup(tabIndex: 4, tab =>
+        _editShell.Setup(activeTab: 4, tab =>
         {
             // Tab 4 is this screen's own tab and is ignored. Other tabs are held in _pendingNav
             // and go through the unsaved-changes check before navigating.
@@ -387,7 +387,7 @@ public class RunForgeScreen : Screen
         if (_dirty)
         {
             _backDialog.Show("UNSAVED CHANGES?", "Leave the builder without saving this run?",
-                baseYesLabel: "Leave", baseNoLabel: "Stay");
+                yesLabel: "Leave", noLabel: "Stay");
             return;
         }
         ConfirmExit();
@@ -759,8 +759,8 @@ public class RunForgeScreen : Screen
     }
 
     private Rectangle BrowseArea() => CreatorGrid.BrowseArea(_shell.Layout.Workspace);
-    private int BrowseCols() => CreatorGrid.Columns(BrowseArea().Width, minCellW: 300, gap: 16);
-    private Rectangle CardRect(int index) => CreatorGrid.Cell(index, BrowseCols(), cellW: 300, cellH: 140, gap: 16, BrowseArea(), _browseScroll.Offset);
+    private int BrowseCols() => CreatorGrid.Columns(BrowseArea().Width, cardWidth: 300, gap: 16);
+    private Rectangle CardRect(int index) => CreatorGrid.Cell(index, BrowseCols(), cardWidth: 300, cardHeight: 140, gap: 16, BrowseArea(), _browseScroll.Offset);
     private Rectangle NewBtnRect() => CreatorGrid.NewBtnRect(_shell.Layout.Workspace, (int)Ctx.Theme.Body.MeasureString("+ New Run").X);
 
     private void DrawBrowseCards(SpriteBatch sb)

@@ -15,6 +15,9 @@ public class ParticleStructure
 {
     public const int CellSize = 12;
 
+    /// <summary>A cell's state as stored in <see cref="Cell.State"/> and in saves, so the order is fixed.</summary>
+    private enum State : byte { Solid, Cracked, Broken }
+
     /// <summary>
     /// Cells bake onto a canvas padded by this much per side, and the texture is drawn
     /// offset by (minus) the same amount.

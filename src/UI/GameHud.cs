@@ -160,7 +160,7 @@ public class GameHud : IDisposable
 
         sb.Draw(UiTextures.SoftCircle, o + new Vector2(20, 12), null, new Color(120, 90, 200) * 0.22f, 0f, Vector2.Zero, new Vector2(1.9375f, 1.9375f), SpriteEffects.None, 0f);
         float breathe = 0.88f + 0.12f * MathF.Sin(t * 2.2f);
-        sb.Draw(_moon, o + new Vector2(24, 20), null, new Color((byte)158, 128, 238, (byte)(235f * breathe)), 0f, Vector2.Zero, new Vector2(1.1666666f, 1.1666666f), SpriteEffects.None, 0f);
+        sb.Draw(_moon, o + new Vector2(24, 20), null, new Color(158, 128, 238, (int)(235f * breathe)), 0f, Vector2.Zero, new Vector2(1.1666666f, 1.1666666f), SpriteEffects.None, 0f);
 
         float barX = o.X + 124, healthWidth = _layout.HealthWidth, essenceWidth = _layout.EssenceWidth;
         float frac = MathHelper.Clamp(player.Hp / player.MaxHp, 0f, 1f);
@@ -316,9 +316,8 @@ public class GameHud : IDisposable
                 // A dark inner rect 2 px smaller on each side leaves only a tinted outline for
                 // unvisited nodes.
                 sb.Draw(_nodeRect, p, null, new Color(18, 16, 32), 0f, NodeOrigin, new Vector2((w - 4) / 32f, (h - 4) / 18f), SpriteEffects.None, 0f);
-                // Empty rooms get no centre dot; every other type shows a 3 × 3 marker in its
-                // tint.
-                if (n.Type != RoomType.Empty) UiTextures.FillRect(sb, new Rectangle((int)(p.X - 1.5f), (int)(p.Y - 1.5f), 3, 3), tint);
+                // Every room type shows a 3 × 3 marker in its tint.
+                UiTextures.FillRect(sb, new Rectangle((int)(p.X - 1.5f), (int)(p.Y - 1.5f), 3, 3), tint);
             }
         }
 

@@ -465,8 +465,8 @@ public class GameWorld : IProjectileField, IDisposable
             // shifted back by minC and minR into the full grid.
             Structures.Add(new ParticleStructure(new Vector2(minC * 12, minR * 12), w, h,
                 Material.Stone, seed: 1,
-                isCell: (x, y) => solid[minC + x, minR + y],
-                debris: debris,
+                cellEnabled: (x, y) => solid[minC + x, minR + y],
+                onCellBroken: debris,
                 cellMaterial: (x, y) => cellMaterial(minC + x, minR + y)));
         }
 
@@ -1165,7 +1165,7 @@ public class GameWorld : IProjectileField, IDisposable
         }
         _matterSpendAt = _time;
         var s = new ParticleStructure(new Vector2(spot.X, spot.Y), GrowPlatformCells, 1,
-            _imbuedMaterial, seed: _grownPlatformSeed++, debris: null);
+            _imbuedMaterial, seed: _grownPlatformSeed++, onCellBroken: null);
         // Grown platforms are added after HookMatterEmission ran for the room, so they are
         // subscribed here by hand.
         s.CellBroken += OnCellBrokenMatter;
@@ -1802,13 +1802,13 @@ public class GameWorld : IProjectileField, IDisposable
             Player.Liquid = LiquidEnvironment.None;
             return;
         }
-        var penv = _liquidSim.SampleBody(Player.ColliderWorld);
+        var penv = _liquidSim.SampleBody(Player.ColliderWorld, true);
         Player.Liquid = penv;
         if (!Player.IsDead && penv.InLiquid)
         {
             if (penv.DamagePerSecond > 0f)
                 Player.Effects.Apply(StatusEffect.Poison, LiquidDipDuration, penv.DamagePerSecond * 0.8f);
-            else if (penv.Kind == (int)LiquidKind.Emberous)
+            else if (penv.Kind == (int)LiquidKind.Water)
                 Player.Effects.Remove(StatusEffect.Burn);
         }
         for (int i = 0; i < Enemies.Count; i++)
@@ -1905,7 +1905,7 @@ public class GameWorld : IProjectileField, IDisposable
         // An encounter reward is due only in rooms that start with enemies, and never in a boss
         // room. The boss drops its reward directly.
         bool combatReward = Enemies.Count > 0 && CurrentNode.Type != RoomType.Boss && (room.Archetype == "Arena"
-            || CurrentNode.Type == RoomType.Combat || CurrentNode.Type == RoomType.Elite);
+            || CurrentNode.Type == RoomType.Combat || CurrentNode.Type == RoomType.Challenge);
         _encounterRewardPending = combatReward;
         foreach (var spawn in RoomPickups.Generate(room, CurrentNode, seed))
             AddPickup(spawn.Type, spawn.Position, spawn.Value, spawn.Zone, spawn.Material);
@@ -2044,7 +2044,7 @@ public class GameWorld : IProjectileField, IDisposable
         // A major enemy has a 45% chance of a combat pickup. Otherwise there is a 7% chance of a
         // recovery drop.
         if (major && _pickupRng.NextDouble() < 0.45)
-            SpawnReward(_pickupRng.NextDouble() < 0.65 ? PickupType.Burst : PickupType.DeathWard, enemy.Position);
+            SpawnReward(_pickupRng.NextDouble() < 0.65 ? PickupType.SoulSurge : PickupType.DeathWard, enemy.Position);
         else if (_pickupRng.NextDouble() < 0.07) SpawnReward(RecoveryReward(), enemy.Position);
     }
 

@@ -40,7 +40,7 @@ public static class ProceduralLiquids
         IReadOnlyList<LiquidBasin> basins, IReadOnlyList<TrayPool> trays, IReadOnlyList<ParticleStructure> structures)
     {
         // These room types never get liquid, so rng is not drawn for them.
-        if (node.Type is RoomType.Library or RoomType.Sanctum) return null;
+        if (node.Type is RoomType.Sanctum) return null;
         if (basins.Count == 0 && trays.Count == 0) return null;
 
         string liquidId = biome.Id switch

@@ -30,32 +30,32 @@ public static class PrototypeRoom
             world.Particles.SpawnBurst(new Vector2(rect.Center.X, rect.Center.Y), 8, color, 50f, 220f, 2f, 4f, 0.3f, 0.7f);
 
         // Exit on the right edge.
-        world.Structures.Add(new ParticleStructure(new Vector2(1540f, 640f), 5, 1, Material.Stone, 9, emitter: Fx, isFinal: true));
+        world.Structures.Add(new ParticleStructure(new Vector2(1540f, 640f), 5, 1, Material.Stone, 9, onCellBroken: Fx, indestructible: true));
         // Ground across the whole room.
-        world.Structures.Add(new ParticleStructure(new Vector2(0f, 640f), 134, 7, Material.Stone, 1, emitter: Fx));
+        world.Structures.Add(new ParticleStructure(new Vector2(0f, 640f), 134, 7, Material.Stone, 1, onCellBroken: Fx));
         // A low step and a raised platform mid-room.
-        world.Structures.Add(new ParticleStructure(new Vector2(330f, 616f), 2, 2, Material.Stone, 11, emitter: Fx));
-        world.Structures.Add(new ParticleStructure(new Vector2(450f, 520f), 8, 2, Material.Stone, 2, emitter: Fx));
+        world.Structures.Add(new ParticleStructure(new Vector2(330f, 616f), 2, 2, Material.Stone, 11, onCellBroken: Fx));
+        world.Structures.Add(new ParticleStructure(new Vector2(450f, 520f), 8, 2, Material.Stone, 2, onCellBroken: Fx));
 
         // The three special material textures, side by side.
-        world.Structures.Add(new ParticleStructure(new Vector2(810f, 520f), 6, 2, Material.Ember, 3, emitter: Fx));
-        world.Structures.Add(new ParticleStructure(new Vector2(930f, 520f), 6, 2, Material.Toxic, 4, emitter: Fx));
-        world.Structures.Add(new ParticleStructure(new Vector2(1050f, 520f), 6, 2, Material.Voltaic, 5, emitter: Fx));
+        world.Structures.Add(new ParticleStructure(new Vector2(810f, 520f), 6, 2, Material.Ember, 3, onCellBroken: Fx));
+        world.Structures.Add(new ParticleStructure(new Vector2(930f, 520f), 6, 2, Material.Toxic, 4, onCellBroken: Fx));
+        world.Structures.Add(new ParticleStructure(new Vector2(1050f, 520f), 6, 2, Material.Voltaic, 5, onCellBroken: Fx));
 
         // Optional upper route: a second exit and higher platforms.
         if (upperRoute)
         {
-            world.Structures.Add(new ParticleStructure(new Vector2(1540f, 303f), 5, 1, Material.Stone, 10, emitter: Fx, isFinal: true));
-            world.Structures.Add(new ParticleStructure(new Vector2(1370f, 520f), 10, 2, Material.Stone, 12, emitter: Fx));
-            world.Structures.Add(new ParticleStructure(new Vector2(1390f, 444f), 5, 2, Material.Spirit, 7, emitter: Fx));
-            world.Structures.Add(new ParticleStructure(new Vector2(1500f, FirstThreatX), 5, 2, Material.Stone, 13, emitter: Fx));
+            world.Structures.Add(new ParticleStructure(new Vector2(1540f, 303f), 5, 1, Material.Stone, 10, onCellBroken: Fx, indestructible: true));
+            world.Structures.Add(new ParticleStructure(new Vector2(1370f, 520f), 10, 2, Material.Stone, 12, onCellBroken: Fx));
+            world.Structures.Add(new ParticleStructure(new Vector2(1390f, 444f), 5, 2, Material.Spirit, 7, onCellBroken: Fx));
+            world.Structures.Add(new ParticleStructure(new Vector2(1500f, FirstThreatX), 5, 2, Material.Stone, 13, onCellBroken: Fx));
         }
 
-        world.Enemies.Add(new SludgeEnemy(new Vector2(650f, 614f)));
+        world.Enemies.Add(new SludgeEnemy(new Vector2(650f, 614f), SludgeEnemy.SizeClass.Medium));
         world.Enemies.Add(new Mimic(new Vector2(905f, 616f)));
         // Y 494 puts it above the toxic block, whose top is at 520.
         world.Enemies.Add(new Spreader(new Vector2(966f, 494f)));             // sits on the toxic block
-        world.Enemies.Add(new SludgeEnemy(new Vector2(1086f, 614f)));
+        world.Enemies.Add(new SludgeEnemy(new Vector2(1086f, 614f), SludgeEnemy.SizeClass.Medium));
         world.Enemies.Add(new Bomber(new Vector2(1200f, 620f)));
         world.Enemies.Add(new Shooter(new Vector2(1330f, 616f)));
     }

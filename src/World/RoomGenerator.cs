@@ -45,17 +45,17 @@ public static class RoomGenerator
         Material floorMat = Pick(biome.FloorPool, rng);
         // matFn swaps damaging floor cells for stone near spawn, so a hazardous biome floor cannot
         // hurt the player on arrival.
-        world.Structures.Add(new ParticleStructure(new Vector2(0f, 640f), 134, 7, floorMat, rng.Next(), emitter: Fx,
-            matFn: (c, _) => SafeFloorMaterial(floorMat, c), energyDrain: 1.5f));
-        world.Structures.Add(new ParticleStructure(new Vector2(656f, 616f), 24, 2, Material.Stone, rng.Next(), emitter: Fx));
+        world.Structures.Add(new ParticleStructure(new Vector2(0f, 640f), 134, 7, floorMat, rng.Next(), onCellBroken: Fx,
+            cellMaterial: (c, _) => SafeFloorMaterial(floorMat, c), integrityScale: 1.5f));
+        world.Structures.Add(new ParticleStructure(new Vector2(656f, 616f), 24, 2, Material.Stone, rng.Next(), onCellBroken: Fx));
         // A 3x3 celestial block at X 782 spans to about 818, centered near SanctumAltar's X of
         // 800.
         world.Structures.Add(new ParticleStructure(new Vector2(782f, 580f), 3, 3, Material.Celestial, rng.Next()));
-        world.Structures.Add(new ParticleStructure(new Vector2(360f, 556f), 2, 6, Material.Stone, rng.Next(), emitter: Fx));
-        world.Structures.Add(new ParticleStructure(new Vector2(1238f, 556f), 2, 6, Material.Stone, rng.Next(), emitter: Fx));
+        world.Structures.Add(new ParticleStructure(new Vector2(360f, 556f), 2, 6, Material.Stone, rng.Next(), onCellBroken: Fx));
+        world.Structures.Add(new ParticleStructure(new Vector2(1238f, 556f), 2, 6, Material.Stone, rng.Next(), onCellBroken: Fx));
         world.Structures.Add(new ParticleStructure(new Vector2(500f, 400f), 7, 2, Material.Spirit, rng.Next()));
         world.Structures.Add(new ParticleStructure(new Vector2(1033f, 400f), 7, 2, Material.Spirit, rng.Next()));
-        world.Structures.Add(new ParticleStructure(new Vector2(1540f, 640f), 5, 1, Material.Stone, rng.Next(), emitter: Fx, isFinal: true));
+        world.Structures.Add(new ParticleStructure(new Vector2(1540f, 640f), 5, 1, Material.Stone, rng.Next(), onCellBroken: Fx, indestructible: true));
         // The Sanctum has no spawn zones, so no enemies are placed through zones; AttemptsUsed is
         // 0 since no retry loop ran.
         return new RoomBuildResult { Bounds = new Rectangle(0, 0, Width, Height), Spawn = Spawn, Zones = new List<SpawnZone>(), Archetype = "Sanctum", AttemptsUsed = 0 };

@@ -697,7 +697,7 @@ public static class RoomGeneratorV2
         // Keeps only zones lying wholly on a reachable segment at the same y, so enemies spawn
         // where the player can get to.
         zones.RemoveAll(z => !segs.Exists(s => s.Y == z.Y && s.X0 <= z.X0 && s.X1 >= z.X1 && reach.Contains(g.IndexOf(s))));
-        bool arenaLike = node.Type is RoomType.Normal or RoomType.Challenge or RoomType.Miniboss;
+        bool arenaLike = node.Type is RoomType.Combat or RoomType.Challenge or RoomType.Miniboss;
         // Treasure rooms never get here because they are not arena-like. Section rooms need three
         // zones plus one per section.
         int minSpawnZones = node.Type == RoomType.Miniboss ? 1 : c.Archetype == RoomArchetype.Arena ? 2
@@ -871,8 +871,8 @@ public static class RoomGeneratorV2
         int max = System.Math.Max(min, biome.MaxEnemies + (node.Type == RoomType.Challenge ? 1 : 0));
         int count = min + rng.Next(max - min + 1);
 
-        bool canShoot = biome.Id is BiomeId.EmberVaultBay or BiomeId.StormFoundry;
-        bool canSpread = biome.Id is BiomeId.WitheredRootSpine or BiomeId.GlassArchive;
+        bool canShoot = biome.Id is BiomeId.AshFields or BiomeId.StormFoundry;
+        bool canSpread = biome.Id is BiomeId.RottingGarden or BiomeId.FrozenHollow;
         for (int i = 0; i < count; i++)
         {
             double r = rng.NextDouble();

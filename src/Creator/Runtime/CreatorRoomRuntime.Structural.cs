@@ -62,11 +62,11 @@ public static partial class CreatorRoomRuntime
         foreach (var (label, box) in bounds)
         {
             int width = box.Right - box.Left + 1, height = box.Bottom - box.Top + 1;
-            // The hasCell test masks the box to this body's own cells, so other bodies inside the
+            // The cellEnabled test masks the box to this body's own cells, so other bodies inside the
             // same box are not mirrored.
             var body = new ParticleStructure(Vector2.Zero, width, height, Material.Stone,
-                worldCellSize: 1,
-                hasCell: (column, row) => chunk[(box.Left + column) + (box.Top + row) * columns] == label);
+                seed: 1,
+                cellEnabled: (column, row) => chunk[(box.Left + column) + (box.Top + row) * columns] == label);
             var slices = body.DetachUnsupported();
             body.Dispose();
             foreach (var slice in slices)

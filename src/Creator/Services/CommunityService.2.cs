@@ -149,7 +149,7 @@ public sealed class CommunityService
 
         // One path serves both directions: POST adds the favorite and DELETE removes it.
         var method = favorite ? HttpMethod.Post : HttpMethod.Delete;
-        var response = await _client.SendAsync(method, FavoritePath(type, contentId), requiresAuth: true, ct: ct).ConfigureAwait(false);
+        var response = await _client.SendAsync(method, FavoritePath(type, contentId), requiresAuthentication: true, ct: ct).ConfigureAwait(false);
         if (response.Error is { } error)
         {
             return new CommunityActionResult(false, ApiMessages.Friendly(error));
@@ -175,7 +175,7 @@ public sealed class CommunityService
         // Only the first 100 favorites are fetched. Ids beyond that are absent from the set, so
         // their hearts show unchecked.
         var response = await _client
-            .SendAsync(HttpMethod.Get, $"{CreatorApiClient.Prefix}/me/favorites?limit=100", requiresAuth: true, ct: ct)
+            .SendAsync(HttpMethod.Get, $"{CreatorApiClient.Prefix}/me/favorites?limit=100", requiresAuthentication: true, ct: ct)
             .ConfigureAwait(false);
         if (response.Error is { } error)
         {
@@ -217,7 +217,7 @@ public sealed class CommunityService
         }
 
         var response = await _client.SendAsync(
-            HttpMethod.Post, $"{CreatorApiClient.Prefix}/content/{WireType(type)}/{contentId}/report", JsonSerializer.SerializeToElement(body), requiresAuth: true, ct: ct).ConfigureAwait(false);
+            HttpMethod.Post, $"{CreatorApiClient.Prefix}/content/{WireType(type)}/{contentId}/report", JsonSerializer.SerializeToElement(body), requiresAuthentication: true, ct: ct).ConfigureAwait(false);
         if (response.Error is { } error)
         {
             return new CommunityActionResult(false, ApiMessages.Friendly(error));
@@ -256,7 +256,7 @@ public sealed class CommunityService
         // Tags are lowercased to match the case-normalized tags that GetTagsAsync lists.
         Add("tag", q.Tag.Trim().ToLowerInvariant());
         // Newest is sent by omitting sort, so it relies on being the server's default order. Other
-        // values go as the lowercased enum name, for example "popular" for a Popular member.
+        // values go as the lowercased enum name, for example "downloads" for Downloads.
         Add("sort", q.Sort == CommunitySort.Newest ? string.Empty : q.Sort.ToString().ToLowerInvariant());
         sb.Append(first ? string.Empty : "&").Append("limit=").Append(Math.Clamp(q.Limit, 1, 100))
           .Append("&offset=").Append(Math.Max(0, q.Offset));

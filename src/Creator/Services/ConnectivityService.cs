@@ -72,7 +72,7 @@ public sealed class ConnectivityService
 
             State = CreatorConnectionState.Checking;
             ApiResponse response = await _client
-                .SendAsync(HttpMethod.Get, "/health/ready", useAuth: false, ct: ct)
+                .SendAsync(HttpMethod.Get, "/health/ready", requiresAuthentication: false, ct: ct)
                 .ConfigureAwait(false);
             // Stamped once the response arrives, so the staleness window runs from the answer, not
             // the request.

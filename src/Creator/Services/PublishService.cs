@@ -191,8 +191,8 @@ namespace Melreren.Creator.Services
             // A saved meta whose remote id is Guid.Empty is treated as never created and goes
             // through POST.
             var apiResp = meta != null && meta.RemoteContentId != Guid.Empty
-                ? await _client.SendAsync(HttpMethod.Put, $"/api/v1/content/{kind}/{meta.RemoteContentId}", body, authenticated: true, ct).ConfigureAwait(false)
-                : await _client.SendAsync(HttpMethod.Post, $"/api/v1/content/{kind}", body, authenticated: true, ct).ConfigureAwait(false);
+                ? await _client.SendAsync(HttpMethod.Put, $"/api/v1/content/{kind}/{meta.RemoteContentId}", body, requiresAuthentication: true, ct).ConfigureAwait(false)
+                : await _client.SendAsync(HttpMethod.Post, $"/api/v1/content/{kind}", body, requiresAuthentication: true, ct).ConfigureAwait(false);
 
             if (apiResp.Error != null) return Fail(ApiMessages.Friendly(apiResp.Error));
 
@@ -201,7 +201,7 @@ namespace Melreren.Creator.Services
 
             // The publish call uses item.Id from the response, not the stored remote id, so a POST
             // result is published under its new id.
-            var pub = await _client.SendAsync(HttpMethod.Post, $"/api/v1/content/{kind}/{item.Id}/publish", null, authenticated: true, ct).ConfigureAwait(false);
+            var pub = await _client.SendAsync(HttpMethod.Post, $"/api/v1/content/{kind}/{item.Id}/publish", null, requiresAuthentication: true, ct).ConfigureAwait(false);
             if (pub.Error != null) return Fail(ApiMessages.Friendly(pub.Error));
 
             // Saved only after both calls succeed; the stored hash is what lets the next identical

@@ -97,7 +97,7 @@ public static class RoomPickups
         var optional=room.RewardZones.FindAll(z=>z.Kind==RewardZoneKind.OptionalBranchReward);
         var secret=room.RewardZones.FindAll(z=>z.Kind==RewardZoneKind.SecretReward);
         var ordinary=room.RewardZones.FindAll(z=>z.Kind!=RewardZoneKind.SecretReward);
-        bool restrained=room.Archetype=="Arena"||node.Type is RoomType.Combat or RoomType.Elite,rewardSite=room.Archetype=="Secret";
+        bool restrained=room.Archetype=="Arena"||node.Type is RoomType.Combat or RoomType.Challenge,rewardSite=room.Archetype=="Secret";
         // Arena, combat and elite rooms, and secret-site rooms, get the minimum common count
         // without spending a roll.
         int common=restrained||rewardSite?budget.CommonMin:rng.Next(budget.CommonMin,budget.CommonMax+1);
@@ -132,14 +132,14 @@ public static class RoomPickups
         for(int i=0;i<common;i++)
         {
             var pool=commonPool.FindAll(z=>z.Section==i%sections);if(pool.Count==0)pool=commonPool;
-            Reward(rng.NextDouble()<0.75?PickupType.SoulMote:PickupType.SoulOrb,pool,RewardZoneKind.MainPathReward);
+            Reward(rng.NextDouble()<0.75?PickupType.SoulMote:PickupType.SoulShard,pool,RewardZoneKind.MainPathReward);
         }
         for(int i=0;i<recovery;i++)
         {
             // Shifts by one so recovery items favour a different section than the first common
             // pickup.
             var pool=ordinary.FindAll(z=>z.Section==(i+1)%sections);
-            Reward(i==0&&rng.NextDouble()<0.12?PickupType.SpiritWine:PickupType.EssenceWisp,pool.Count>0?pool:ordinary,RewardZoneKind.RecoveryZone);
+            Reward(i==0&&rng.NextDouble()<0.12?PickupType.LifeFragment:PickupType.EssenceWisp,pool.Count>0?pool:ordinary,RewardZoneKind.RecoveryZone);
         }
         int regionCount=room.Size==RoomSize.Small?(rng.NextDouble()<0.22?1:0):room.Size==RoomSize.Medium?1:rng.Next(1,3);
         for(int i=0;i<regionCount;i++)Reward(BranchReward(rng,node.Depth,false),optional,RewardZoneKind.OptionalBranchReward);
