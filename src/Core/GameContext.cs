@@ -91,6 +91,22 @@ public class GameContext : System.IDisposable
     /// </summary>
     public void BeginRun(long seed) { Run = new RunManager(); Run.NewRun(seed); }
 
+    /// <summary>
+    /// The forges' publish path: the conflict check first (a server copy newer than this draft's
+    /// last publish stops it), then the publish, then the item's thumbnail. The PNG is made before
+    /// the first await, on the calling (graphics) thread.
+    /// </summary>
+    public async Task<PublishResult> PublishCheckedAsync(Creator.Domain.CreatorContentType type, Guid localId, Func<Task<PublishResult>> publish)
+    {
+        byte[] png = ThumbnailPng.Generate(type, Graphics);
+        var conflict = await CreatorConflict.CheckAsync(type, localId);
+        if (conflict.Status == ConflictStatus.RemoteNewer) return new PublishResult(false, conflict.Message!);
+        var result = await publish();
+        if (result.Ok && result.RemoteContentId is { } remoteId)
+            await CreatorPublish.UploadThumbnailAsync(type, remoteId, png);
+        return result;
+    }
+
     public void Dispose()
     {
         if (_disposed)

@@ -87,6 +87,7 @@ public class CreatorHubScreen : Screen
     private CreatorButton _signOutBtn = null!;
     private CreatorButton _signInBtn = null!;
     private CreatorButton _registerBtn = null!;
+    private CreatorButton _recoverBtn = null!;
     private System.Threading.Tasks.Task<CreatorAuthResult>? _authTask;
     private CreatorAuthPanel.Mode _pendingMode;
     private bool _restoringSession;
@@ -155,6 +156,11 @@ public class CreatorHubScreen : Screen
         {
             Label = "Create Account", OnClick = () => OpenAuth(CreatorAuthPanel.Mode.Register),
             Tooltip = "Create a new account to publish and browse community",
+        };
+        _recoverBtn = new CreatorButton
+        {
+            Label = "Recover", OnClick = () => OpenAuth(CreatorAuthPanel.Mode.Recover),
+            Tooltip = "Set a new PIN with your recovery code",
         };
     }
 
@@ -356,6 +362,13 @@ public class CreatorHubScreen : Screen
                 OpenDraft(_filteredDrafts[_draftPage * DraftsPerPage + i]);
                 break;
             }
+            // Right-click or Delete on a card asks before deleting that draft.
+            if (cardRect.Contains(wm) && (Ctx.Input.MouseRightPressed || Ctx.Input.WasKeyPressed(Keys.Delete)))
+            {
+                _pendingDelete = _filteredDrafts[_draftPage * DraftsPerPage + i];
+                _deleteDialog.Show("DELETE DRAFT?", $"Delete \"{_pendingDelete.Name}\"? This cannot be undone.", "Delete", "Keep");
+                break;
+            }
         }
 
         // Auth buttons
@@ -379,6 +392,8 @@ public class CreatorHubScreen : Screen
             var rTSz = Ctx.Theme.Small.MeasureString(_registerBtn.Label);
             _registerBtn.Rect = new Rectangle(btnX + authBtn.Rect.Width + 12, btnY, (int)rTSz.X + 24, btnH);
             _registerBtn.Update(Ctx.Input, uiT);
+            _recoverBtn.Rect = new Rectangle(_registerBtn.Rect.Right + 12, btnY, (int)Ctx.Theme.Small.MeasureString(_recoverBtn.Label).X + 24, btnH);
+            _recoverBtn.Update(Ctx.Input, uiT);
         }
 
         if (Ctx.Input.WasKeyPressed(Keys.Escape))
@@ -562,7 +577,10 @@ public class CreatorHubScreen : Screen
         var authBtn = Ctx.CreatorAuth.HasSession ? _signOutBtn : _signInBtn;
         authBtn.Draw(sb, theme, theme.Small);
         if (!Ctx.CreatorAuth.HasSession)
+        {
             _registerBtn.Draw(sb, theme, theme.Small);
+            _recoverBtn.Draw(sb, theme, theme.Small);
+        }
 
         // Forge card buttons
         foreach (var btn in _newButtons) btn.Draw(sb, theme, theme.Small);

@@ -521,7 +521,7 @@ public class EncounterForgeScreen : Screen, IDisposable
         Ctx.Audio.PlaySfx("ui_confirm");
         Toast("Publishing...");
         // Publishes by id, so the server gets the saved copy, not unsaved edits.
-        _publishTask = Ctx.CreatorPublish.PublishEncounterAsync(_doc.Id);
+        _publishTask = Ctx.PublishCheckedAsync(CreatorContentType.Encounter, _doc.Id, () => Ctx.CreatorPublish.PublishEncounterAsync(_doc.Id));
     }
 
     /// <summary>

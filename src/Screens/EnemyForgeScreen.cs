@@ -189,7 +189,7 @@ public class EnemyForgeScreen : Screen
         Toast("Publishing...");
         // Publishing is keyed by document id, so what gets sent depends on what the publish
         // service reads for that id, not on the in-memory _doc.
-        _publishTask = Ctx.CreatorPublish.PublishEnemyAsync(_doc.Id);
+        _publishTask = Ctx.PublishCheckedAsync(CreatorContentType.Enemy, _doc.Id, () => Ctx.CreatorPublish.PublishEnemyAsync(_doc.Id));
     }
 
     private void Playtest()

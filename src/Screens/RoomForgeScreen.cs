@@ -264,7 +264,7 @@ public class RoomForgeScreen : Screen, IDisposable
         Ctx.Audio.PlaySfx("ui_confirm", 1f);
         Toast("Publishing...");
         // This publishes the stored copy by id. Unsaved local edits are not part of this call.
-        _publishTask = Ctx.CreatorPublish.PublishRoomAsync(_doc.Id);
+        _publishTask = Ctx.PublishCheckedAsync(CreatorContentType.Room, _doc.Id, () => Ctx.CreatorPublish.PublishRoomAsync(_doc.Id));
     }
 
     /// <summary>

@@ -354,7 +354,7 @@ public class RunForgeScreen : Screen
         Toast("Publishing...");
 
         // The publish call takes the document id, not the in-memory document.
-        _publishTask = Ctx.CreatorPublish.PublishRunAsync(doc.Id, default);
+        _publishTask = Ctx.PublishCheckedAsync(CreatorContentType.Run, doc.Id, () => Ctx.CreatorPublish.PublishRunAsync(doc.Id, default));
     }
 
     private void PlaytestDownloaded(RunDocument doc)
