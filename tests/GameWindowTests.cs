@@ -1,0 +1,92 @@
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Melreren.Core;
+using Melreren.Input;
+using Melreren.Screens;
+using Melreren.UI;
+using Melreren.World;
+using Xunit;
+
+namespace Melreren.Tests;
+
+/// <summary>Starts the real game once, in a window (Xvfb in CI), with a throwaway home folder.</summary>
+public sealed class GameWindowFixture : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "melreren-home-" + Guid.NewGuid().ToString("N"));
+
+    public GameRoot Game { get; }
+
+    public GameWindowFixture()
+    {
+        Directory.CreateDirectory(Path.Combine(_home, "Documents"));
+        Environment.SetEnvironmentVariable("HOME", _home);
+        Game = new GameRoot();
+        for (int i = 0; i < 5; i++) Game.RunOneFrame();
+    }
+
+    public T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    public void Dispose()
+    {
+        Game.Dispose();
+        Directory.Delete(_home, true);
+    }
+}
+
+public sealed class GameWindowTests : IClassFixture<GameWindowFixture>
+{
+    private readonly GameWindowFixture _game;
+
+    public GameWindowTests(GameWindowFixture game) => _game = game;
+
+    [Fact]
+    public void GameStartsOnTheMainMenu()
+    {
+        var screens = _game.Field<ScreenManager>(_game.Game, "_screens");
+        var menu = Assert.IsType<MainMenuScreen>(screens.Current);
+        var items = _game.Field<MenuList>(menu, "_menu").Items;
+
+        Assert.Equal(new[] { "New Game", "Continue", "Creator", "Settings", "Credits", "Quit" }, items.Select(i => i.Label));
+        Assert.False(items[1].Enabled);
+        Assert.All(items.Where(i => i.Label != "Continue"), i => Assert.True(i.Enabled));
+    }
+
+    [Fact]
+    public void ReaperOnThePlaceholderSheetSlashesThroughItsFramesAndGoesBackToIdle()
+    {
+        var ctx = _game.Field<GameContext>(_game.Game, "_ctx");
+        using var stream = TitleContainer.OpenStream("Content/LittleReaper.aseprite");
+        var file = AsepriteDotNet.IO.AsepriteFileLoader.FromStream("Content/LittleReaper.aseprite", stream, true);
+        var sheet = MonoGame.Aseprite.AsepriteFileExtensions.CreateSpriteSheet(file, ctx.Graphics, new[] { "Reaper EFX", "Weapon", "Reaper", "EFX" });
+
+        var input = new InputManager();
+        var world = new GameWorld(ctx.Graphics, ctx.Content, sheet) { Input = new InputController(input) };
+        world.LoadContent();
+        world.StartNewRun(4242);
+        var tick = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+        void Step(params Keys[] keys)
+        {
+            input.Update(1 / 60f, new KeyboardState(keys), default, default);
+            world.Player.Update(1 / 60f, world.Input, world);
+        }
+        for (int i = 0; i < 90; i++) Step();
+
+        Step(Keys.J);
+        var attack = world.Player.CurrentAttack;
+        Assert.NotNull(attack);
+        Assert.Equal("Slash", attack!.Animation);
+        var frames = new List<int>();
+        for (int i = 0; i < 240 && world.Player.CurrentAttack is not null; i++)
+        {
+            frames.Add(world.Player.AnimationFrame);
+            Step();
+        }
+
+        Assert.Null(world.Player.CurrentAttack);
+        Assert.Equal(frames.OrderBy(f => f), frames);
+        Assert.Equal(attack.FrameCount - 1, frames[^1]);
+        Assert.Equal(0, world.Player.AnimationFrame);
+    }
+}
