@@ -39,7 +39,7 @@ public static class ProceduralLiquids
         Biome biome, RoomNode node, Random rng, int widthPx, int heightPx,
         IReadOnlyList<LiquidBasin> basins, IReadOnlyList<TrayPool> trays, IReadOnlyList<ParticleStructure> structures)
     {
-        // These room types never get liquid, so rng is not drawn for them.
+        // This room type never gets liquid, so rng is not drawn for it.
         if (node.Type is RoomType.Sanctum) return null;
         if (basins.Count == 0 && trays.Count == 0) return null;
 
