@@ -152,6 +152,27 @@ public sealed class CreatorOnlineTests : IClassFixture<CreatorServerFixture>
     }
 
     [Fact]
+    public async Task UnreachableOrUnsetServerIsReportedWithoutThrowing()
+    {
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        int port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        using var offline = new CreatorApiClient(new Melreren.Settings.GameSettings { CreatorApiBaseUrl = $"http://127.0.0.1:{port} " });
+        Assert.True(offline.IsConfigured);
+        Assert.Equal("network_unavailable", (await offline.SendAsync(HttpMethod.Get, "/health/ready")).Error!.Code);
+
+        using var unset = new CreatorApiClient(new Melreren.Settings.GameSettings { CreatorApiBaseUrl = "" });
+        Assert.False(unset.IsConfigured);
+        Assert.False((await unset.SendAsync(HttpMethod.Get, "/health/ready")).Ok);
+
+        using var client = new CreatorServerFixture.Client(_server.BaseUrl);
+        var missing = await client.Api.SendAsync(HttpMethod.Get, $"/api/v1/content/room/{Guid.NewGuid()}");
+        Assert.Equal(404, missing.StatusCode);
+        Assert.Equal("not_found", missing.Error!.Code);
+    }
+
+    [Fact]
     public async Task UpdateCheckReadsTheServersVersion()
     {
         using var client = new CreatorServerFixture.Client(_server.BaseUrl);
