@@ -19,7 +19,7 @@ public sealed class AsepriteFile
     }
 }
 
-public sealed record AsepriteLayer(string Name, bool IsVisible, byte Opacity);
+public sealed record AsepriteLayer(string Name, byte Opacity);
 
 /// <summary>One cel: an RGBA image (4 bytes a pixel, straight alpha) placed on one layer of one frame.</summary>
 public sealed record AsepriteCel(int LayerIndex, int X, int Y, byte Opacity, int Width, int Height, byte[] Pixels);

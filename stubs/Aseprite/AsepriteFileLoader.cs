@@ -69,11 +69,10 @@ public static class AsepriteFileLoader
 
     private static AsepriteLayer ReadLayer(BinaryReader r)
     {
-        ushort flags = r.ReadUInt16();
-        r.ReadBytes(10); // type, child level, default size, blend mode
+        r.ReadBytes(12); // flags, type, child level, default size, blend mode
         byte opacity = r.ReadByte();
         r.ReadBytes(3);
-        return new AsepriteLayer(ReadString(r), (flags & 1) != 0, opacity);
+        return new AsepriteLayer(ReadString(r), opacity);
     }
 
     private static AsepriteCel? ReadCel(BinaryReader r, long chunkEnd, List<AsepriteFrame> frames)

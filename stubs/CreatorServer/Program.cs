@@ -126,7 +126,7 @@ app.MapGet("/api/v1/thumbnails/{file}", (string file) =>
 // ---- community ----
 app.MapGet("/api/v1/community/content", (string? type, string? q, string? tag, string? sort, int? limit, int? offset) =>
     Results.Ok(new { items = store.Browse(type, q, tag, sort, Math.Clamp(limit ?? 12, 1, 100), Math.Max(0, offset ?? 0)) }));
-app.MapGet("/api/v1/community/tags", () => Results.Ok(new { tags = store.Tags() }));
+app.MapGet("/api/v1/community/tags", () => Results.Ok(new { tags = Array.Empty<object>() }));
 app.MapMethods("/api/v1/content/{type}/{id}/favorite", new[] { "POST", "DELETE" }, (HttpContext http, string type, string id) =>
 {
     if (Caller(http) is not { } user) return Error(401, "unauthenticated", "Sign in first.");

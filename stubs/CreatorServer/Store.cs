@@ -207,11 +207,6 @@ public sealed class Store
         }
     }
 
-    public List<object> Tags()
-    {
-        lock (this) return new List<object>();
-    }
-
     public List<object> Favorites(string user, int limit)
     {
         lock (this) return _items.Values.Where(i => i.FavoritedBy.Contains(user)).Take(limit).Select(CommunityJson).ToList();

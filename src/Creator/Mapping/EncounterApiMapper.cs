@@ -113,9 +113,7 @@ public static class EncounterApiMapper
                 return (null, $"This game does not know the enemy type '{p.ArchetypeId}'.");
             if (!Enum.TryParse(p.SizeClass, out SludgeEnemy.SizeClass size))
                 return (null, $"This game does not know the size '{p.SizeClass}'.");
-            if (p.HpScale < EnemyDocument.MinHpScale || p.HpScale > EnemyDocument.MaxHpScale
-                || p.SpeedScale < EnemyDocument.MinSpeedScale || p.SpeedScale > EnemyDocument.MaxSpeedScale
-                || p.EssenceValue < EnemyDocument.MinEssenceValue || p.EssenceValue > EnemyDocument.MaxEssenceValue)
+            if (!EnemyApiMapper.TuningInRange(p.HpScale, p.SpeedScale, p.EssenceValue))
                 return (null, "That encounter has an enemy tuned outside the supported range.");
             doc.Placements.Add(new EnemyPlacement
             {

@@ -48,6 +48,12 @@ public static class EnemyApiMapper
     public static JsonElement BodyElement(EnemyDocument doc) =>
         JsonSerializer.Deserialize<JsonElement>(CanonicalBodyJson(doc));
 
+    /// <summary>Whether tuning lies in EnemyDocument's ranges; encounter placements share the check.</summary>
+    internal static bool TuningInRange(float hpScale, float speedScale, int essenceValue) =>
+        hpScale >= EnemyDocument.MinHpScale && hpScale <= EnemyDocument.MaxHpScale
+        && speedScale >= EnemyDocument.MinSpeedScale && speedScale <= EnemyDocument.MaxSpeedScale
+        && essenceValue >= EnemyDocument.MinEssenceValue && essenceValue <= EnemyDocument.MaxEssenceValue;
+
     /// <summary>Materializes an API item as an enemy, rejecting unknown archetypes and tuning
     /// outside the document's ranges.</summary>
     public static (EnemyDocument? doc, string? error) TryMaterialize(ContentItemDto item)
@@ -71,9 +77,7 @@ public static class EnemyApiMapper
             return (null, $"This game does not know the enemy type '{definition.ArchetypeId}'.");
         if (!Enum.TryParse(definition.SizeClass, out SludgeEnemy.SizeClass size))
             return (null, $"This game does not know the size '{definition.SizeClass}'.");
-        if (definition.HpScale < EnemyDocument.MinHpScale || definition.HpScale > EnemyDocument.MaxHpScale
-            || definition.SpeedScale < EnemyDocument.MinSpeedScale || definition.SpeedScale > EnemyDocument.MaxSpeedScale
-            || definition.EssenceValue < EnemyDocument.MinEssenceValue || definition.EssenceValue > EnemyDocument.MaxEssenceValue)
+        if (!TuningInRange(definition.HpScale, definition.SpeedScale, definition.EssenceValue))
             return (null, "That enemy's tuning is outside the supported range.");
 
         var doc = new EnemyDocument
