@@ -4,7 +4,12 @@ using Melreren.Creator.Domain;
 using Melreren.Creator.Mapping;
 using Melreren.Creator.Services;
 using Melreren.Core;
+using Melreren.Input;
 using Melreren.Liquids;
+using Melreren.Screens;
+using Melreren.UI;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Melreren.Tests;
@@ -33,6 +38,26 @@ public sealed class CreatorOnlineTests : IClassFixture<CreatorServerFixture>
         return room;
     }
 
+    /// <summary>Types the code and PIN into the game's Recover form and presses Enter; returns the code it submits.</summary>
+    private static string? SubmittedByRecoverForm(string code, string pin)
+    {
+        string? submitted = null;
+        var panel = new CreatorAuthPanel { OnSubmit = (_, fieldA, _) => submitted = fieldA };
+        panel.Show(CreatorAuthPanel.Mode.Recover);
+        var input = new InputManager();
+        void Frame(string text, Keys key = Keys.None)
+        {
+            input.AddText(text);
+            input.Update(0.2f, new KeyboardState(key), default, default);
+            panel.Update(0.2f, input, new UiTransform(1f, Vector2.Zero));
+        }
+        Frame(code);
+        Frame("", Keys.Down);
+        Frame(pin);
+        Frame("", Keys.Enter);
+        return submitted;
+    }
+
     [Fact]
     public async Task AccountRegistersSignsOutSignsInAndRecovers()
     {
@@ -50,9 +75,11 @@ public sealed class CreatorOnlineTests : IClassFixture<CreatorServerFixture>
         Assert.True((await client.Auth.LoginAsync(name, "1234")).Ok);
         Assert.Equal(name, client.Auth.Session!.Username);
 
-        Assert.True((await client.Auth.RecoverAsync(registered.RecoveryCode!, "5555")).Ok);
+        var typed = SubmittedByRecoverForm(registered.RecoveryCode!, "555555");
+        Assert.Equal(registered.RecoveryCode, typed);
+        Assert.True((await client.Auth.RecoverAsync(typed!, "555555")).Ok);
         Assert.False((await client.Auth.LoginAsync(name, "1234")).Ok);
-        Assert.True((await client.Auth.LoginAsync(name, "5555")).Ok);
+        Assert.True((await client.Auth.LoginAsync(name, "555555")).Ok);
     }
 
     [Fact]

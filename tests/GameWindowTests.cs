@@ -28,11 +28,9 @@ public sealed class GameWindowFixture : IDisposable
     public T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
-    public void Dispose()
-    {
-        Game.Dispose();
-        Directory.Delete(_home, true);
-    }
+    /// <summary>The game is left to end with the test process: its input sampler thread polls SDL's
+    /// mouse for as long as the process lives, and crashes the process once SDL is shut down.</summary>
+    public void Dispose() => Directory.Delete(_home, true);
 }
 
 public sealed class GameWindowTests : IClassFixture<GameWindowFixture>

@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Melreren.Input;
+using Melreren.Screens;
 using Melreren.UI;
 using Xunit;
 
@@ -71,5 +72,52 @@ public class MenuTests
         Press(input, menu, Keys.Left);
         Assert.True(vsync);
         Assert.Equal(1f, volume);
+    }
+
+    [Fact]
+    public void ClickSeenByTheSnapshotAndThenLatchedFiresOnce()
+    {
+        var input = new InputManager();
+        var up = new MouseState(5, 5, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        var down = new MouseState(5, 5, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        var presses = new List<bool>();
+        void Frame(MouseState mouse, bool latched)
+        {
+            input.Update(1 / 60f, default, mouse, default, latched);
+            presses.Add(input.MouseLeftPressed);
+        }
+
+        Frame(up, false);
+        Frame(down, false);
+        Frame(down, true);
+        Frame(up, false);
+        Frame(up, true);
+        Frame(up, false);
+
+        Assert.Equal(new[] { false, true, false, false, true, false }, presses);
+    }
+
+    [Fact]
+    public void BackspaceInTheAccountFormDeletesAndEscapeCloses()
+    {
+        int closed = 0;
+        var panel = new CreatorAuthPanel { OnClosed = () => closed++ };
+        panel.Show(CreatorAuthPanel.Mode.Login);
+        var input = new InputManager();
+        void Frame(string text, Keys key = Keys.None)
+        {
+            input.AddText(text);
+            input.Update(0.2f, new KeyboardState(key), default, default);
+            panel.Update(0.2f, input, Identity);
+        }
+
+        Frame("reaper");
+        Frame("", Keys.Back);
+        Assert.Equal("reape", panel.FieldA);
+        Assert.True(panel.Open);
+        Frame("");
+        Frame("", Keys.Escape);
+        Assert.False(panel.Open);
+        Assert.Equal(1, closed);
     }
 }

@@ -135,9 +135,10 @@ public class InputManager
         _gpCur  = gamepad;
 
         // The snapshot edge and the latched edge are ORed, so a click that began and ended between
-        // frames still counts, and one seen both ways counts once.
-        _leftEdgeThisFrame  = (_msPrev.LeftButton  == ButtonState.Released && _msCur.LeftButton  == ButtonState.Pressed) || latchedLmbEdge;
-        _rightEdgeThisFrame = (_msPrev.RightButton == ButtonState.Released && _msCur.RightButton == ButtonState.Pressed) || latchedRmbEdge;
+        // frames still counts. A latched edge counts only while the previous snapshot had the
+        // button up, so a press the snapshots already saw is not counted again a frame later.
+        _leftEdgeThisFrame  = _msPrev.LeftButton  == ButtonState.Released && (_msCur.LeftButton  == ButtonState.Pressed || latchedLmbEdge);
+        _rightEdgeThisFrame = _msPrev.RightButton == ButtonState.Released && (_msCur.RightButton == ButtonState.Pressed || latchedRmbEdge);
 
         // Both flags are recomputed every update, so each stays true for exactly one frame.
         GamepadDisconnected = _gpPrev.IsConnected && !_gpCur.IsConnected;

@@ -354,7 +354,7 @@ namespace Melreren.Screens
                 return;
             }
 
-            if (input.WasKeyPressed(Keys.Escape) || input.WasPressed(InputAction.Back))
+            if (input.WasKeyPressed(Keys.Escape) || (input.WasPressed(InputAction.Back) && !input.WasKeyPressed(Keys.Back)))
             {
                 CancelSearch();
                 return;

@@ -162,7 +162,8 @@ public class CreatorAuthPanel : UIElement
             return;
         }
 
-        if (input.WasPressed(InputAction.Back))
+        // Backspace is bound to Back too, but in this form it only deletes.
+        if (input.WasPressed(InputAction.Back) && !input.WasKeyPressed(Keys.Back))
             Close();
     }
 

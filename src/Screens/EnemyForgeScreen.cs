@@ -98,12 +98,12 @@ public class EnemyForgeScreen : Screen
             _minus[i] = new CreatorButton
             {
                 Rect = new Rectangle(row.Right - 104, row.Y + 4, 44, 44),
-                Label = "-", OnClick = () => StepStat(i, -1)
+                Label = "-"
             };
             _plus[i] = new CreatorButton
             {
                 Rect = new Rectangle(row.Right - 52, row.Y + 4, 44, 44),
-                Label = "+", OnClick = () => StepStat(i, +1)
+                Label = "+"
             };
         }
         _editShell.Status.AddAction("Undo", () => _commands.Undo(), "Undo last change (Ctrl+Z)");

@@ -106,6 +106,10 @@ namespace Melreren.Settings
                 // values are set, so only one device reset happens.
                 gdm.SynchronizeWithVerticalRetrace = s.VSync;
                 gdm.ApplyChanges();
+                // SDL ignores a border change on a fullscreen window, so Borderless drops the frame
+                // again once ApplyChanges has left fullscreen.
+                if (s.WindowMode == DisplayMode.Borderless)
+                    window.IsBorderless = true;
             }
             catch
             {

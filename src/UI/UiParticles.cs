@@ -189,9 +189,8 @@ public class UiParticles
     {
         if (c.A == 0) return;
         int s = Math.Max(1, (int)size);
-        // The source rectangle takes the top-left s by s of the 64 px texture, so sizes over 64
-        // get clipped to 64.
-        sb.Draw(UiTextures.SoftCircle, pos - new Vector2(s / 2f, s / 2f), new Rectangle(0, 0, s, s), c);
+        // The whole 64 px circle is scaled into an s by s rectangle centred on the particle.
+        sb.Draw(UiTextures.SoftCircle, new Rectangle((int)(pos.X - s / 2f), (int)(pos.Y - s / 2f), s, s), c);
     }
 
     static Color Tint(Color rgb, byte a) => new(rgb.R, rgb.G, rgb.B, a);

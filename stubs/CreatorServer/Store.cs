@@ -39,6 +39,9 @@ public sealed class Store
     private readonly Dictionary<Guid, ContentItem> _items = new();
 
     private static string Token() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+    /// <summary>Four groups of five from A-Z and 0-9 joined by '-': the 23 characters the game's Recover form takes.</summary>
+    private static string RecoveryCode() =>
+        string.Join('-', RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 20).Chunk(5).Select(c => new string(c)));
     private static string Hash(string pin) => Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(pin)));
 
     public Account? Register(string username, string pin)
@@ -46,7 +49,7 @@ public sealed class Store
         lock (this)
         {
             if (_accounts.ContainsKey(username)) return null;
-            var account = new Account(Guid.NewGuid().ToString(), username, Token()[..16]) { PinHash = Hash(pin) };
+            var account = new Account(Guid.NewGuid().ToString(), username, RecoveryCode()) { PinHash = Hash(pin) };
             _accounts[username] = account;
             return account;
         }

@@ -51,7 +51,6 @@ public sealed class CreatorNavTabs
                 // OnTabSelected, so handlers run only on a real change.
                 if (i == ActiveIndex)
                     break;
-                ActiveIndex = i;
                 OnTabSelected?.Invoke(i);
                 return;
             }
