@@ -87,4 +87,30 @@ public sealed class GameWindowTests : IClassFixture<GameWindowFixture>
         Assert.Equal(attack.FrameCount - 1, frames[^1]);
         Assert.Equal(0, world.Player.AnimationFrame);
     }
+
+    [Fact]
+    public void CreatorTabsKeepTheirScreensTabAndLeaveTheOthersClickable()
+    {
+        var ctx = _game.Field<GameContext>(_game.Game, "_ctx");
+        var tabs = new Melreren.Creator.UI.CreatorNavTabs { ActiveIndex = 0 };
+        var chosen = new List<int>();
+        tabs.OnTabSelected = chosen.Add;
+        tabs.Layout(new Rectangle(0, 0, 1920, 56), ctx.Theme.Body);
+        var community = _game.Field<List<Rectangle>>(tabs, "_tabRects")[5].Center;
+        var input = new InputManager();
+        var tf = new UiTransform(1f, Vector2.Zero);
+        void Click(Point at)
+        {
+            input.Update(1 / 60f, default, new MouseState(at.X, at.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released), default);
+            tabs.Update(input, tf);
+            input.Update(1 / 60f, default, new MouseState(at.X, at.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released), default);
+        }
+
+        Click(community);
+        Click(community);
+        Click(new Point(30, 28));
+
+        Assert.Equal(new[] { 5, 5 }, chosen);
+        Assert.Equal(0, tabs.ActiveIndex);
+    }
 }
