@@ -7,8 +7,6 @@ using Melreren.Core;
 using Melreren.Input;
 using Melreren.Liquids;
 using Melreren.Screens;
-using Melreren.UI;
-using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -45,12 +43,7 @@ public sealed class CreatorOnlineTests : IClassFixture<CreatorServerFixture>
         var panel = new CreatorAuthPanel { OnSubmit = (_, fieldA, _) => submitted = fieldA };
         panel.Show(CreatorAuthPanel.Mode.Recover);
         var input = new InputManager();
-        void Frame(string text, Keys key = Keys.None)
-        {
-            input.AddText(text);
-            input.Update(0.2f, new KeyboardState(key), default, default);
-            panel.Update(0.2f, input, new UiTransform(1f, Vector2.Zero));
-        }
+        void Frame(string text, Keys key = Keys.None) => MenuTests.FormFrame(input, panel, text, key);
         Frame(code);
         Frame("", Keys.Down);
         Frame(pin);

@@ -101,9 +101,9 @@ public sealed class GameWindowTests : IClassFixture<GameWindowFixture>
         var tf = new UiTransform(1f, Vector2.Zero);
         void Click(Point at)
         {
-            input.Update(1 / 60f, default, new MouseState(at.X, at.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released), default);
+            input.Update(1 / 60f, default, MenuTests.Mouse(at, ButtonState.Pressed), default);
             tabs.Update(input, tf);
-            input.Update(1 / 60f, default, new MouseState(at.X, at.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released), default);
+            input.Update(1 / 60f, default, MenuTests.Mouse(at, ButtonState.Released), default);
         }
 
         Click(community);

@@ -74,12 +74,24 @@ public class MenuTests
         Assert.Equal(1f, volume);
     }
 
+    /// <summary>The mouse at a point with only the left button in the given state.</summary>
+    internal static MouseState Mouse(Point at, ButtonState left) =>
+        new(at.X, at.Y, 0, left, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+
+    /// <summary>One frame of the account form: the typed text and one held key reach it, as in the game.</summary>
+    internal static void FormFrame(InputManager input, CreatorAuthPanel panel, string text, Keys key = Keys.None)
+    {
+        input.AddText(text);
+        input.Update(0.2f, new KeyboardState(key), default, default);
+        panel.Update(0.2f, input, Identity);
+    }
+
     [Fact]
     public void ClickSeenByTheSnapshotAndThenLatchedFiresOnce()
     {
         var input = new InputManager();
-        var up = new MouseState(5, 5, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
-        var down = new MouseState(5, 5, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        var up = Mouse(new Point(5, 5), ButtonState.Released);
+        var down = Mouse(new Point(5, 5), ButtonState.Pressed);
         var presses = new List<bool>();
         void Frame(MouseState mouse, bool latched)
         {
@@ -104,12 +116,7 @@ public class MenuTests
         var panel = new CreatorAuthPanel { OnClosed = () => closed++ };
         panel.Show(CreatorAuthPanel.Mode.Login);
         var input = new InputManager();
-        void Frame(string text, Keys key = Keys.None)
-        {
-            input.AddText(text);
-            input.Update(0.2f, new KeyboardState(key), default, default);
-            panel.Update(0.2f, input, Identity);
-        }
+        void Frame(string text, Keys key = Keys.None) => FormFrame(input, panel, text, key);
 
         Frame("reaper");
         Frame("", Keys.Back);
