@@ -28,9 +28,11 @@ public sealed class GameWindowFixture : IDisposable
     public T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
-    /// <summary>The game is left to end with the test process: its input sampler thread polls SDL's
-    /// mouse for as long as the process lives, and crashes the process once SDL is shut down.</summary>
-    public void Dispose() => Directory.Delete(_home, true);
+    public void Dispose()
+    {
+        Game.Dispose();
+        Directory.Delete(_home, true);
+    }
 }
 
 public sealed class GameWindowTests : IClassFixture<GameWindowFixture>
@@ -112,5 +114,17 @@ public sealed class GameWindowTests : IClassFixture<GameWindowFixture>
 
         Assert.Equal(new[] { 5, 5 }, chosen);
         Assert.Equal(0, tabs.ActiveIndex);
+    }
+
+    [Fact]
+    public void DisposingTheContextEndsTheMouseSamplerBeforeTheGameShutsSdlDown()
+    {
+        var ctx = new GameContext(_game.Game.GraphicsDevice, _game.Field<Microsoft.Xna.Framework.Graphics.SpriteBatch>(_game.Game, "_sb"), _game.Game.Content);
+        ctx.Input.Update(1 / 60f);
+        var sampler = _game.Field<Thread>(ctx.Input, "_samplerThread");
+
+        ctx.Dispose();
+
+        Assert.False(sampler.IsAlive);
     }
 }

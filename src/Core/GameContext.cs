@@ -115,8 +115,10 @@ public class GameContext : System.IDisposable
         }
 
         // Set first so a second Dispose call does nothing. Only the resources listed below are
-        // released here.
+        // released here; the input sampler is stopped first so it no longer polls SDL once the
+        // game shuts SDL down.
         _disposed = true;
+        Input.StopSampler();
         CreatorApi.Dispose();
         Audio.Dispose();
         Canvas.Dispose();

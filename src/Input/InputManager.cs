@@ -38,6 +38,7 @@ public class InputManager
     private int _latchedLmbEdge;
     private int _latchedRmbEdge;
     private Thread? _samplerThread;
+    private volatile bool _samplerStopped;
 
     /// <summary>How long after the last gamepad motion/button-press the cursor stays hidden before
     /// it reappears (prevents the snap-back ping-pong that rapid back-and-forth input causes).</summary>
@@ -106,7 +107,7 @@ public class InputManager
         // The first sample only seeds the previous state, so a button already down when the thread
         // starts is not counted as a press.
         var prev = Mouse.GetState();
-        while (true)
+        while (!_samplerStopped)
         {
             // Polls about every 2 ms, so a click held for a few milliseconds is still seen even
             // when frames are much longer.
@@ -118,6 +119,14 @@ public class InputManager
                 System.Threading.Interlocked.Increment(ref _latchedRmbEdge);
             prev = cur;
         }
+    }
+
+    /// <summary>Stops the sampler and waits for its thread to end, so it is out of Mouse.GetState
+    /// before SDL shuts down.</summary>
+    public void StopSampler()
+    {
+        _samplerStopped = true;
+        _samplerThread?.Join();
     }
 
     /// <summary>Advances one frame from the given snapshots.
