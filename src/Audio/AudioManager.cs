@@ -160,7 +160,7 @@ public class AudioManager : IDisposable
         var current = _musicSlots[_musicSlot];
         // State is updated even when the track is unchanged. For example, boss and region tracks
         // that share an asset can switch the mode without restarting the music.
-        if (current.Active && current.Key == key) return;
+        if (current.Active && current.Key == key && current.ToVolume > 0f) return;
 
         var incoming = _musicSlots[1 - _musicSlot];
         // The slot index flips before the load. If the load fails, the old track still fades out
@@ -228,7 +228,7 @@ public class AudioManager : IDisposable
             return;
         }
         // Re-entering the same biome keeps the current ambience loop rather than restarting it.
-        if (current.Active && current.Key == ambience) return;
+        if (current.Active && current.Key == ambience && current.ToVolume > 0f) return;
 
         var incoming = _ambienceSlots[1 - _ambienceSlot];
         _ambienceSlot = 1 - _ambienceSlot;
