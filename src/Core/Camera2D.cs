@@ -104,9 +104,9 @@ public class Camera2D
         float halfH = ViewportHeight / (2f * z);
         Vector2 pos = Position;
         // Horizontal: view wider than room -> center on room.Center.X; otherwise clamp a little past the left/right walls.
-        pos.X = halfW * 2f > room.Width ? room.Center.X : MathHelper.Clamp(pos.X, halfW - 120f, room.Right - halfW + 120f);
+        pos.X = halfW * 2f > room.Width ? room.Center.X : MathHelper.Clamp(pos.X, room.Left + halfW - 120f, room.Right - halfW + 120f);
         // Vertical: same pattern with the vertical half-extent and the top/bottom walls.
-        pos.Y = halfH * 2f > room.Height ? room.Center.Y : MathHelper.Clamp(pos.Y, halfH - 120f, room.Bottom - halfH + 120f);
+        pos.Y = halfH * 2f > room.Height ? room.Center.Y : MathHelper.Clamp(pos.Y, room.Top + halfH - 120f, room.Bottom - halfH + 120f);
         Position = pos;
     }
 
