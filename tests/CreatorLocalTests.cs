@@ -3,6 +3,7 @@ using Melreren.Creator.Api.Dtos;
 using Melreren.Creator.Domain;
 using Melreren.Creator.Mapping;
 using Melreren.Creator.Persistence;
+using Melreren.Creator.Runtime;
 using Melreren.Liquids;
 using Xunit;
 
@@ -114,5 +115,18 @@ public sealed class CreatorLocalTests : IDisposable
 
         var badRoom = EncounterApiMapper.CanonicalBodyJson(EncounterDocument.CreateDefault(Guid.Empty), Guid.Empty).Replace(Guid.Empty.ToString(), "nowhere");
         Assert.NotNull(EncounterApiMapper.TryMaterialize(Item(Guid.NewGuid(), "encounter", badRoom)).error);
+    }
+
+    [Fact]
+    public void PaintedLiquidCellsCoverOnlyWhatWasPainted()
+    {
+        var regions = new List<LiquidRegionData>();
+        LiquidRegionOps.AddCell(regions, 0, 0, "water");
+        LiquidRegionOps.AddCell(regions, 1, 0, "water");
+        LiquidRegionOps.AddCell(regions, 2, 1, "water");
+
+        Assert.Equal(new Microsoft.Xna.Framework.Rectangle(0, 0, 2, 1), regions[0].Bounds);
+        Assert.True(LiquidRegionOps.CoveredBy(regions, 2, 1, "water"));
+        Assert.False(LiquidRegionOps.CoveredBy(regions, 1, 1, "water"));
     }
 }

@@ -14,8 +14,8 @@ public static class LiquidRegionOps
     /// <summary>
     /// Adds cell (column, row) to a single region of <paramref name="liquidId"/>,
     /// subtracting the cell from every other kind's regions first. Merges a
-    /// 1x1 paint touching a same-liquid region's bounds into that region by
-    /// growing its bounds. False if the cell already belongs to this liquid.
+    /// 1x1 paint extending a same-liquid single-row or single-column region
+    /// into that region by growing its bounds. False if the cell already belongs to this liquid.
     /// </summary>
     public static bool AddCell(List<LiquidRegionData> regions, int column, int row, string liquidId)
     {
@@ -32,17 +32,19 @@ public static class LiquidRegionOps
             if (!string.Equals(region.LiquidId, liquidId, StringComparison.Ordinal)) continue;
             Rectangle box = region.Bounds;
             bool contained = box.Contains(column, row);
-            // A cell counts as expandable when it lies inside the box grown by one cell on every
-            // side (Rectangle.Right and Bottom are exclusive). Diagonal corners qualify too. The
-            // first matching region wins.
-            bool expandable = column >= box.Left - 1 && column <= box.Right
-                && row >= box.Top - 1 && row <= box.Bottom;
+            // A cell counts as expandable only when box plus cell is still a rectangle: it extends
+            // a single-row box along its row or a single-column box along its column
+            // (Rectangle.Right and Bottom are exclusive). The first matching region wins.
+            bool expandable = (box.Height == 1 && row == box.Top
+                    && (column == box.Left - 1 || column == box.Right))
+                || (box.Width == 1 && column == box.Left
+                    && (row == box.Top - 1 || row == box.Bottom));
             if (contained || expandable) { target = region; break; }
         }
         if (target is not null)
         {
-            // Growing to the union bounding box can also cover cells that were never painted. For
-            // example, box (0,0,3x1) plus cell (3,1) becomes (0,0,4x2).
+            // Growing to the union bounding box covers exactly the box and the painted cell. For
+            // example, box (0,0,3x1) plus cell (3,0) becomes (0,0,4x1).
             int left = Math.Min(target.X, column), top = Math.Min(target.Y, row);
             int right = Math.Max(target.X + target.Width, column + 1);
             int bottom = Math.Max(target.Y + target.Height, row + 1);
