@@ -65,6 +65,7 @@ public sealed class ConflictChecker
         // A missing currentVersion, a missing versionNumber, or a number that isn't a 32-bit
         // integer all end up here.
         if (!root.TryGetProperty("currentVersion", out var current)
+            || current.ValueKind != JsonValueKind.Object
             || !current.TryGetProperty("versionNumber", out var verEl)
             || !verEl.TryGetInt32(out var remoteVersion))
         {
