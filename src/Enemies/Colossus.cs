@@ -237,6 +237,7 @@ public class Colossus : IEnemy
             p.Active = hp > 0f;
             _parts[i] = p;
         }
+        if (!_parts[(int)PartId.Core].Active) Dead = true;
     }
 
     private int PickPart()
