@@ -442,9 +442,9 @@ namespace Melreren.Enemies
             _state = State.Recover;
             _recoverTotal = _phase2 ? 0.4f : 0.6f;
             _t = _recoverTotal;
-            // Each finished attack gives back one count, so the counter only reaches 2 when
-            // attacks start faster than they finish; a shadow step resets it to 0.
-            if (_movesSinceHit >= 1)
+            // Each finished attack that landed gives back one count, so two attacks that miss
+            // in a row bring the counter to 2; a shadow step resets it to 0.
+            if (_attackConnected && _movesSinceHit >= 1)
                 _movesSinceHit--;
         }
 
