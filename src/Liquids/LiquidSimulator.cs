@@ -185,6 +185,7 @@ public sealed class LiquidSimulator
                 if (_grid.TryIndex(fc, fr, out int fid) && !_grid.IsSolid(fc, fr) && Compatible((byte)source.Definition.Kind, _type[fid]))
                     idx = fid;
             }
+            if (_fillF[idx] > 0.0f && !Compatible((byte)source.Definition.Kind, _type[idx])) continue;
 
             float space = 1.0f - _fillF[idx];
             // Capped by free space so a cell never goes over 1. Example: rate 2, pressure 1.5, dt
@@ -449,7 +450,7 @@ public sealed class LiquidSimulator
 
     private void AddLiquid(int i, LiquidKind kind, float amount)
     {
-        if (_type[i] == (byte)LiquidKind.None) _type[i] = (byte)kind;
+        if (_type[i] == (byte)LiquidKind.None || _fillF[i] <= 0.0f) _type[i] = (byte)kind;
         SetFill(i, Math.Min(1.0f, _fillF[i] + amount));
         _pushed[i] = _stampId;
     }
@@ -549,6 +550,7 @@ public sealed class LiquidSimulator
             if (j < 0 || _grid.IsSolid(j) || !Compatible(kind, _type[j])) continue;
             float room = 1.0f - _fillF[j];
             Transfer(i, j, Math.Min(_fillF[i], room));
+            _grid.Activate(j % _grid.Columns, j / _grid.Columns);
         }
     }
 
