@@ -64,8 +64,8 @@ public static class SoulUpgradeDatabase
             // Records the first upgrade in shuffled order that the player's current Essence can
             // pay for, even if it falls outside the first three.
             if(affordable==null&&world.Player.Essence>=upgrade.Cost)affordable=upgrade;
-            choices.Add(upgrade);
-            if(choices.Count==3)break;
+            if(choices.Count<3)choices.Add(upgrade);
+            else if(affordable!=null)break;
         }
         // When none of the three shown is affordable but one in the pool is, it replaces the last
         // choice so at least one offer can be bought.
