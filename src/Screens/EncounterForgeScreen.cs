@@ -1050,7 +1050,8 @@ public class EncounterForgeScreen : Screen, IDisposable
         UiTextures.FillRect(sb, _canvasRect, EmptyCell);
         if (_gridTex != null)
         {
-            sb.Draw(_gridTex, _canvasRect, Color.White);
+            sb.Draw(_gridTex, new Rectangle(_canvasRect.X, _canvasRect.Y,
+                (int)(_gridTex.Width * 12 * _canvasScale.X), (int)(_gridTex.Height * 12 * _canvasScale.Y)), Color.White);
         }
         sb.End();
     }
