@@ -2,6 +2,8 @@ using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Melreren.Core;
+using Melreren.Creator.Domain;
+using Melreren.Creator.UI;
 using Melreren.Input;
 using Melreren.Screens;
 using Melreren.UI;
@@ -114,6 +116,23 @@ public sealed class GameWindowTests : IClassFixture<GameWindowFixture>
 
         Assert.Equal(new[] { 5, 5 }, chosen);
         Assert.Equal(0, tabs.ActiveIndex);
+    }
+
+    [Fact]
+    public void RunForgeUndoOfARemovedStageShowsItAgain()
+    {
+        var forge = _game.Field<RunForgeScreen>(_game.Game, "_runForge");
+        void Call(string method, params object[] args) =>
+            typeof(RunForgeScreen).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(forge, args);
+        var doc = RunDocument.CreateDefault();
+        doc.StageIds.AddRange(new[] { Guid.NewGuid(), Guid.NewGuid() });
+        Call("StartEditing", doc, false);
+        Call("RemoveStage", 1);
+
+        _game.Field<CreatorShell>(forge, "_editShell").Status.Actions.Single(a => a.Label == "Undo").OnClick!();
+        forge.Draw(_game.Field<Microsoft.Xna.Framework.Graphics.SpriteBatch>(_game.Game, "_sb"));
+
+        Assert.Equal(2, _game.Field<RunDocument>(forge, "_doc").StageIds.Count);
     }
 
     [Fact]

@@ -87,8 +87,8 @@ public class RunForgeScreen : Screen
             _pendingNav = tab;
             RequestBack();
         });
-        _editShell.Status.AddAction("Undo", () => _commands.Undo(), "Undo last change (Ctrl+Z)");
-        _editShell.Status.AddAction("Redo", () => _commands.Redo(), "Redo (Ctrl+Y)");
+        _editShell.Status.AddAction("Undo", () => { _commands.Undo(); RefreshStageInfo(); }, "Undo last change (Ctrl+Z)");
+        _editShell.Status.AddAction("Redo", () => { _commands.Redo(); RefreshStageInfo(); }, "Redo (Ctrl+Y)");
         _editShell.Status.AddAction("Save", SaveRun, "Save run (Ctrl+S)");
         _editShell.Status.AddAction("Playtest", Playtest, "Launch playtest with this run");
 
@@ -483,12 +483,12 @@ public class RunForgeScreen : Screen
         {
             // Undo and redo set _dirty here as well, so the status bar shows "Unsaved" after
             // stepping through history.
-            if (_commands.CanUndo) { _commands.Undo(); _dirty = true; Toast("Undo."); }
+            if (_commands.CanUndo) { _commands.Undo(); RefreshStageInfo(); _dirty = true; Toast("Undo."); }
             return;
         }
         if ((ctrl && input.WasKeyPressed(Keys.Y)) || (ctrl && input.WasKeyPressed(Keys.Z) && ks.IsKeyDown(Keys.LeftShift)))
         {
-            if (_commands.CanRedo) { _commands.Redo(); _dirty = true; Toast("Redo."); }
+            if (_commands.CanRedo) { _commands.Redo(); RefreshStageInfo(); _dirty = true; Toast("Redo."); }
             return;
         }
 
