@@ -194,7 +194,7 @@ public class RunSummaryScreen : Screen
             var strip = new Rectangle(panel.X + (int)PanelPad, panel.Y + 312, (int)(PanelW - PanelPad * 2), (int)DeathH);
             // The strip's alpha is built from 26 * c, so it reaches about 10% opacity at full
             // fade-in.
-            UiTextures.FillRect(sb, strip, new Color((int)UiTheme.Danger.R, (int)UiTheme.Danger.G, (int)UiTheme.Danger.B, (int)(26f * c)));
+            UiTextures.FillRect(sb, strip, UiTheme.Danger * (26f * c / 255f));
             var lab = theme.Body.MeasureString("death");
             sb.DrawString(theme.Body, "death", new Vector2(strip.X + 16, strip.Y + (DeathH - lab.Y) / 2f), UiTheme.Text * c);
             var dc = theme.Body.MeasureString(s.DeathCause);
