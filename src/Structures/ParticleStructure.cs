@@ -734,7 +734,7 @@ public class ParticleStructure
     {
         if (_shedPoints.Length == 0 || !AnySolid) { worldPos = default; return false; }
         // Shed points are in canvas space, offset by BakePadding.
-        worldPos = Position + _shedPoints[rng.Next(_shedPoints.Length)];
+        worldPos = Position + _shedPoints[rng.Next(_shedPoints.Length)] - new Vector2(BakePadding, BakePadding);
         return true;
     }
 
