@@ -75,8 +75,8 @@ public class AmbientParticles
             // At full intensity alpha is 46 of 255, so the motes stay faint under additive
             // blending.
             c.A = (byte)(46f * intensity);
-            sb.Draw(UiTextures.SoftCircle, m.Pos - new Vector2(m.Size / 2, m.Size / 2),
-                    new Rectangle(0, 0, (int)m.Size, (int)m.Size), c);
+            sb.Draw(UiTextures.SoftCircle, new Rectangle((int)(m.Pos.X - m.Size / 2), (int)(m.Pos.Y - m.Size / 2),
+                    (int)m.Size, (int)m.Size), c);
         }
         sb.End();
     }
