@@ -31,7 +31,7 @@ public static class UiTextures
             v *= v; // quadratic falloff
             // Colour equals alpha, which is premultiplied form, so it blends well with the
             // additive particle pass.
-            px[y * d + x] = new Color(v, v, v, (byte)(255 * v));
+            px[y * d + x] = new Color(v, v, v, v);
         }
         tex.SetData(px);
         SoftCircle = tex;
