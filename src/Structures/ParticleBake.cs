@@ -97,16 +97,16 @@ public static class ParticleBake
         return Bake(gd, w, h, cv =>
         {
             // Large, barely-different mottling blobs
-            int local_size = Math.Clamp(w * h / 300, 4, 40);
-            for (int i = 0; i < local_size; i++)
+            int blobCount = Math.Clamp(w * h / 300, 4, 40);
+            for (int i = 0; i < blobCount; i++)
                 cv.Splat(4 + (float)rng.NextDouble() * (w - 8),
                          4 + (float)rng.NextDouble() * (h - 8),
                          5 + (float)rng.NextDouble() * 4,
                          Shade(color, 0.35f, 42));
 
             // Fine grain specks
-            int dot_size = Math.Clamp(w * h / 60, 10, 200);
-            for (int i = 0; i < dot_size; i++)
+            int speckCount = Math.Clamp(w * h / 60, 10, 200);
+            for (int i = 0; i < speckCount; i++)
             {
                 // Mostly 0.55x to 1.3x brightness, occasionally a brighter speck
                 float f = 0.55f + (float)rng.NextDouble() * 0.75f;

@@ -244,10 +244,10 @@ public class GameHud : IDisposable
     private void DrawSoulAndBuffChips(SpriteBatch sb)
     {
         float left = _layout.PlayerOrigin.X + 124f;
-        float rows_top = _layout.PlayerOrigin.Y + 122f;
+        float rowsTop = _layout.PlayerOrigin.Y + 122f;
         // The row width leaves room for the 468 px right-hand area and is kept within 240..640 px.
         float availableWidth = Math.Clamp(_layout.SafeBounds.Right - 468f - left - 16f, 240f, 640f);
-        float x = left, y = rows_top;
+        float x = left, y = rowsTop;
 
         foreach (var c in _soulChips)
         {
