@@ -81,12 +81,12 @@ public sealed class ParallaxBackgroundRenderer : IDisposable
         // The layer order here must match the definition's Layers order, since Draw and the
         // toggles work by index.
         var far = BuildLayer(AshFieldsBackgroundDefinition.Layers[0], rng);
-        var midground = BuildLayer(AshFieldsBackgroundDefinition.Layers[1], rng);
-        var subject = BuildLayer(AshFieldsBackgroundDefinition.Layers[2], rng);
-        var foreground = BuildLayer(AshFieldsBackgroundDefinition.Layers[3], rng);
-        var atmosphere = BuildLayer(AshFieldsBackgroundDefinition.Layers[4], rng);
+        var distant = BuildLayer(AshFieldsBackgroundDefinition.Layers[1], rng);
+        var atmosphere = BuildLayer(AshFieldsBackgroundDefinition.Layers[2], rng);
+        var midground = BuildLayer(AshFieldsBackgroundDefinition.Layers[3], rng);
+        var foreground = BuildLayer(AshFieldsBackgroundDefinition.Layers[4], rng);
 
-        _composition = new BackgroundComposition(far, midground, subject, foreground, atmosphere);
+        _composition = new BackgroundComposition(far, distant, atmosphere, midground, foreground);
         _atmosphereDrift = Vector2.Zero;
 
         // Drift speed is 0.5 to 3.0 texture pixels per second, in a random direction.
@@ -145,8 +145,8 @@ public sealed class ParallaxBackgroundRenderer : IDisposable
     {
         if (_composition is null) return;
 
-        // Only the first four layers are drawn here; index 3 is the foreground, and atmosphere at
-        // index 4 is never drawn by this loop.
+        // Only the first four layers are drawn here: far, distant, atmosphere and midground. The
+        // foreground at index 4 is left out, as DrawFront says.
         for (int i = 0; i < 4; i++)
         {
             DrawLayer(sb, _composition.Layers[i], camera);
