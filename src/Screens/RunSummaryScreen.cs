@@ -132,7 +132,7 @@ public class RunSummaryScreen : Screen
         string verdict = _win ? "THE WORLD IS UNMADED" : "THE WORLD FALLS";
         var vs = theme.Title.MeasureString(verdict);
         float vy = 190f + rise;
-        sb.Draw(UiTextures.SoftCircle, new Rectangle((int)(960 - 430), (int)(vy + vs.Y / 2f - 130), 860, 260),
+        sb.Draw(UiTextures.SoftCircle, new Rectangle(960 - 430, (int)(vy + vs.Y / 2f - 130), 860, 260),
             (_win ? UiTheme.Ok : UiTheme.Danger) * (0.14f * c));
         sb.DrawString(theme.Title, verdict, new Vector2(960f - vs.X / 2f, vy), (_win ? UiTheme.Ok : UiTheme.Danger) * c);
         UiTextures.FillRect(sb, new Rectangle(890, (int)(vy + vs.Y + 26f), 140, 2),

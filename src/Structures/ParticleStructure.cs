@@ -716,7 +716,7 @@ public class ParticleStructure
             // 125 at tw = 1.
             if (tw <= 0.15f) continue;                 // most grains dark most of the time
             BakeDot d = _sparkles[i];
-            byte a = (byte)(int)(125f * (tw - 0.15f) / 0.85f);
+            byte a = (byte)(125f * (tw - 0.15f) / 0.85f);
             sb.Draw(white, Position + new Vector2(d.X - BakePadding, d.Y - BakePadding), null,
                 new Color(d.C.R, d.C.G, d.C.B, a), 0f, Vector2.Zero, new Vector2(d.R / 2f, d.R / 2f),
                 SpriteEffects.None, 0f);
