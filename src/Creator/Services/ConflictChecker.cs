@@ -62,8 +62,8 @@ public sealed class ConflictChecker
             return ConflictResult.Unknown("The server response was malformed.");
         }
 
-        // A missing currentVersion, a missing versionNumber, or a number that isn't a 32-bit
-        // integer all end up here.
+        // A missing or null currentVersion, a missing versionNumber, or a number that isn't a
+        // 32-bit integer all end up here.
         if (!root.TryGetProperty("currentVersion", out var current)
             || current.ValueKind != JsonValueKind.Object
             || !current.TryGetProperty("versionNumber", out var verEl)
