@@ -3,6 +3,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Melreren.Core;
 using Melreren.Creator.Domain;
+using Melreren.Creator.Mapping;
+using Melreren.Creator.Persistence;
 using Melreren.Creator.UI;
 using Melreren.Input;
 using Melreren.Screens;
@@ -133,6 +135,28 @@ public sealed class GameWindowTests : IClassFixture<GameWindowFixture>
         forge.Draw(_game.Field<Microsoft.Xna.Framework.Graphics.SpriteBatch>(_game.Game, "_sb"));
 
         Assert.Equal(2, _game.Field<RunDocument>(forge, "_doc").StageIds.Count);
+    }
+
+    [Fact]
+    public void EncounterForgeSaysSavedChangesAreNotPublishedYet()
+    {
+        var ctx = _game.Field<GameContext>(_game.Game, "_ctx");
+        var forge = _game.Field<EncounterForgeScreen>(_game.Game, "_encounterForge");
+        void Call(string method, params object[] args) =>
+            typeof(EncounterForgeScreen).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(forge, args);
+        var doc = EncounterDocument.CreateDefault(Guid.NewGuid());
+        doc.Name = "Published";
+        ctx.CreatorRepository.Save(doc);
+        string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes(EncounterApiMapper.CanonicalBodyJson(doc, Guid.Empty)))).ToLowerInvariant();
+        ctx.CreatorSync.Save(CreatorContentType.Encounter, doc.Id, new ContentSyncMeta(Guid.NewGuid(), Guid.NewGuid(), 1, hash, DateTime.UtcNow, "published"));
+
+        Call("StartEditing", doc, false);
+        Assert.Equal("published v1 - up to date", _game.Field<string>(forge, "_publishStatus"));
+        _game.Field<EncounterDocument>(forge, "_doc").Name = "Edited";
+        Call("SaveEncounter");
+
+        Assert.Equal("published v1 - has local changes", _game.Field<string>(forge, "_publishStatus"));
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Melreren.Creator.Domain;
 using Melreren.Creator.Editor;
+using Melreren.Creator.Mapping;
 using Melreren.Creator.Materials;
 using Melreren.Creator.Persistence;
 using Melreren.Creator.Services;
@@ -487,8 +488,8 @@ public class EncounterForgeScreen : Screen, IDisposable
     }
 
     /// <summary>
-    /// Describes the published state against the working copy. Saving clears dirty, so "up to date"
-    /// means the last save and the last publish agree.
+    /// Describes the published state against the working copy: "up to date" means nothing is
+    /// unsaved and the saved copy hashes the same as the last publish.
     /// </summary>
     private string RefreshPublishStatus()
     {
@@ -503,7 +504,8 @@ public class EncounterForgeScreen : Screen, IDisposable
         }
         // Only accurate right after a save or on open; later edits do not refresh this text until
         // the next save or publish.
-        if (!_dirty)
+        Guid remoteRoomId = Ctx.CreatorSync.Load(CreatorContentType.Room, _doc.RoomId)?.RemoteContentId ?? Guid.Empty;
+        if (!_dirty && EncounterApiMapper.CanonicalBodyJson(_doc, remoteRoomId).GetSha256Hex() == meta.LastPublishedHash)
         {
             return $"published v{meta.LastRemoteVersionNumber} - up to date";
         }

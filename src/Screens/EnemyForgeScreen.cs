@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Input;
 using Melreren.Core;
 using Melreren.Creator.Domain;
 using Melreren.Creator.Editor;
+using Melreren.Creator.Mapping;
 using Melreren.Creator.Persistence;
 using Melreren.Creator.Services;
 using Melreren.Creator.UI;
@@ -174,9 +175,9 @@ public class EnemyForgeScreen : Screen
         if (_doc == null) return "";
         var meta = Ctx.CreatorSync.Load(CreatorContentType.Enemy, _doc.Id);
         if (meta == null) return "not published yet";
-        // The text depends on _dirty, so it is refreshed after saving and after a publish
-        // finishes.
-        return _dirty
+        // The text depends on _dirty and on the saved copy's hash against the last publish, so it
+        // is refreshed after saving and after a publish finishes.
+        return _dirty || EnemyApiMapper.CanonicalBodyJson(_doc).GetSha256Hex() != meta.LastPublishedHash
             ? $"published v{meta.LastRemoteVersionNumber} - has local changes"
             : $"published v{meta.LastRemoteVersionNumber} - up to date";
     }

@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework.Input;
 using Melreren.Core;
 using Melreren.Creator.Domain;
 using Melreren.Creator.Editor;
+using Melreren.Creator.Mapping;
 using Melreren.Creator.Materials;
 using Melreren.Creator.Persistence;
 using Melreren.Creator.Runtime;
@@ -238,7 +239,7 @@ public class RoomForgeScreen : Screen, IDisposable
         _previewAvgMs = 0d;
         RefreshValidation();
         // The publish status is read after _dirty is reset, so a freshly opened room reports "up
-        // to date" when it has sync metadata.
+        // to date" when its saved copy is the one last published.
         _publishStatus = RefreshPublishStatus();
         _mode = Mode.Edit;
         _stamp++;
@@ -251,7 +252,7 @@ public class RoomForgeScreen : Screen, IDisposable
         if (_doc == null) return "";
         ContentSyncMeta meta = Ctx.CreatorSync.Load(CreatorContentType.Room, _doc.Id);
         if (meta == null) return "not published yet";
-        return _dirty
+        return _dirty || RoomApiMapper.CanonicalBodyJson(_doc).GetSha256Hex() != meta.LastPublishedHash
             ? $"published v{meta.LastRemoteVersionNumber} - has local changes"
             : $"published v{meta.LastRemoteVersionNumber} - up to date";
     }

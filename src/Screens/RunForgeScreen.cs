@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Melreren.Creator.Domain;
 using Melreren.Creator.Editor;
+using Melreren.Creator.Mapping;
 using Melreren.Creator.Runtime;
 using Melreren.Creator.Services;
 using Melreren.Creator.UI;
@@ -338,9 +339,10 @@ public class RunForgeScreen : Screen
 
         var meta = Ctx.CreatorSync.Load(CreatorContentType.Run, doc.Id);
         if (meta == null) return "not published yet";
-        // Published runs show the last remote version number. Local unsaved edits only change the
-        // suffix text.
-        return _dirty ? $"published v{meta.LastRemoteVersionNumber} - has local changes" : $"published v{meta.LastRemoteVersionNumber} - up to date";
+        // Published runs show the last remote version number. Unsaved edits, or a saved copy that
+        // hashes differently from the last publish, only change the suffix text.
+        var stageRemoteIds = doc.StageIds.ConvertAll(id => Ctx.CreatorSync.Load(CreatorContentType.Encounter, id)?.RemoteContentId ?? Guid.Empty);
+        return _dirty || RunApiMapper.CanonicalBodyJson(doc, stageRemoteIds).GetSha256Hex() != meta.LastPublishedHash ? $"published v{meta.LastRemoteVersionNumber} - has local changes" : $"published v{meta.LastRemoteVersionNumber} - up to date";
     }
 
     private void Publish()
