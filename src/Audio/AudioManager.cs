@@ -332,7 +332,9 @@ public class AudioManager : IDisposable
 
         var instance = sound.CreateInstance();
         float pitch = (float)(_rng.NextDouble() * (ev.PitchMax - ev.PitchMin) + ev.PitchMin);
-        instance.Pitch = MathHelper.Clamp(pitch, -1f, 1f);
+        // The catalog gives a playback-rate ratio (1 = as recorded); Pitch takes octaves (0 = as
+        // recorded), so the ratio goes through log2.
+        instance.Pitch = MathHelper.Clamp(MathF.Log2(pitch), -1f, 1f);
         instance.Pan = pan;
         // UnitVolume is stored without the settings factors. UpdateVoices can then reapply
         // SfxVolume and MasterVolume each frame, so slider changes reach sounds already playing.
@@ -472,22 +474,22 @@ public class AudioManager : IDisposable
 
         // Pickups ----------------------------------------------------------
         foreach (var name in new[] { "soul_mote_pickup", "soul_shard_pickup" })
-            Add(name, 0.40f, 0.05f, 0.25f, 2, 0.075f, true, "Audio/SFX/Interface/pluck_001");
-        Add("health_pickup", 0.55f, -0.10f, 0.10f, 2, 0.12f, true, "Audio/SFX/Interface/select_002");
+            Add(name, 0.40f, 1.04f, 1.19f, 2, 0.075f, true, "Audio/SFX/Interface/pluck_001");
+        Add("health_pickup", 0.55f, 0.93f, 1.07f, 2, 0.12f, true, "Audio/SFX/Interface/select_002");
         foreach (var name in new[] { "rare_pickup", "soul_core_pickup", "sigil_pickup", "buff_pickup", "secret_reward_pickup" })
-            Add(name, 0.70f, -0.20f, 0.15f, 2, 0.15f, true, "Audio/SFX/Interface/select_003");
-        Add("death_ward_break", 0.75f, -0.20f, 0f, 2, 0.15f, true, "Audio/SFX/Interface/select_003");
-        Add("spirit_shield_hit", 0.45f, 0f, 0.20f, 2, 0.12f, true, "Audio/SFX/Interface/pluck_001");
+            Add(name, 0.70f, 0.87f, 1.11f, 2, 0.15f, true, "Audio/SFX/Interface/select_003");
+        Add("death_ward_break", 0.75f, 0.87f, 1f, 2, 0.15f, true, "Audio/SFX/Interface/select_003");
+        Add("spirit_shield_hit", 0.45f, 1f, 1.15f, 2, 0.12f, true, "Audio/SFX/Interface/pluck_001");
 
-        Add("essence_pickup", 0.55f, 0.10f, 0.35f, 2, 0.075f, true, "Audio/SFX/Interface/select_001", "Audio/SFX/Interface/select_002", "Audio/SFX/Interface/select_003", "Audio/SFX/Interface/pluck_001");
+        Add("essence_pickup", 0.55f, 1.07f, 1.27f, 2, 0.075f, true, "Audio/SFX/Interface/select_001", "Audio/SFX/Interface/select_002", "Audio/SFX/Interface/select_003", "Audio/SFX/Interface/pluck_001");
 
-        Add("matter_pull", 0.50f, -0.05f, 0.15f, 2, 0.2f, true, "Audio/SFX/Interface/pluck_001");
+        Add("matter_pull", 0.50f, 0.97f, 1.11f, 2, 0.2f, true, "Audio/SFX/Interface/pluck_001");
 
-        Add("matter_absorb", 0.45f, 0.10f, 0.30f, 3, 0.05f, true, "Audio/SFX/Interface/pluck_001", "Audio/SFX/Interface/pluck_002");
+        Add("matter_absorb", 0.45f, 1.07f, 1.23f, 3, 0.05f, true, "Audio/SFX/Interface/pluck_001", "Audio/SFX/Interface/pluck_002");
 
-        Add("matter_deny", 0.5f, -0.35f, 0.10f, 2, 0.1f, true, "Audio/SFX/Interface/glitch_001");
+        Add("matter_deny", 0.5f, 0.78f, 1.07f, 2, 0.1f, true, "Audio/SFX/Interface/glitch_001");
 
-        Add("matter_reforge", 0.6f, 0.15f, 0.35f, 2, 0.1f, true, "Audio/SFX/Interface/pluck_002", "Audio/SFX/Interface/select_002");
+        Add("matter_reforge", 0.6f, 1.11f, 1.27f, 2, 0.1f, true, "Audio/SFX/Interface/pluck_002", "Audio/SFX/Interface/select_002");
     }
 
     /// <summary>Compact track/voice state for the on-screen debug label.</summary>

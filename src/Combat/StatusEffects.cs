@@ -89,7 +89,7 @@ namespace Melreren.Combat
             return damage;
         }
 
-        // Combined movement multiplier: both slows multiply together, and being burning pushes the other way.
+        // Combined movement multiplier: Frozen slows, and Burn pushes the other way.
         public float SpeedMultiplier()
         {
             float mult = 1f;
