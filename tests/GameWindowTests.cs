@@ -147,9 +147,9 @@ public sealed class GameWindowTests : IClassFixture<GameWindowFixture>
         var doc = EncounterDocument.CreateDefault(Guid.NewGuid());
         doc.Name = "Published";
         ctx.CreatorRepository.Save(doc);
-        string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-            System.Text.Encoding.UTF8.GetBytes(EncounterApiMapper.CanonicalBodyJson(doc, Guid.Empty)))).ToLowerInvariant();
-        ctx.CreatorSync.Save(CreatorContentType.Encounter, doc.Id, new ContentSyncMeta(Guid.NewGuid(), Guid.NewGuid(), 1, hash, DateTime.UtcNow, "published"));
+        var hash = typeof(GameContext).Assembly.GetType("Melreren.Creator.Services.Sha256HexExtensions")!.GetMethod("GetSha256Hex")!
+            .Invoke(null, new object[] { EncounterApiMapper.CanonicalBodyJson(doc, Guid.Empty) });
+        ctx.CreatorSync.Save(CreatorContentType.Encounter, doc.Id, new ContentSyncMeta(Guid.NewGuid(), Guid.NewGuid(), 1, (string)hash!, DateTime.UtcNow, "published"));
 
         Call("StartEditing", doc, false);
         Assert.Equal("published v1 - up to date", _game.Field<string>(forge, "_publishStatus"));
